@@ -1,0 +1,16 @@
+namespace MetaClean.Windows;
+
+/// <summary>
+/// Colour category for status display.
+/// </summary>
+public enum Tone
+{
+    Neutral,
+    Accent,
+    Success,
+    Warning,
+    Danger,
+    Violet,
+    Orange,
+    Blue
+}
