@@ -46,18 +46,22 @@ public partial class App : Application
             // -1 lets any process take the foreground, so the running instance can raise its
             // window.
             AllowSetForegroundWindow(-1);
-            _instance.Send(paths, TimeSpan.FromSeconds(20));
-            _instance.Dispose();
-            _instance = null;
-            Shutdown();
-            return;
+            // A running copy that never answers leaves this copy to open the files itself.
+            if (_instance.Send(paths, TimeSpan.FromSeconds(20)))
+            {
+                _instance.Dispose();
+                _instance = null;
+                Shutdown();
+                return;
+            }
         }
 
         base.OnStartup(e);
         var window = new MainWindow();
         MainWindow = window;
         // Posted through the dispatcher so ReceiveFiles runs on the UI thread.
-        _instance.Listen(incoming => window.Dispatcher.BeginInvoke(() => window.ReceiveFiles(incoming)));
+        if (_instance.IsFirst)
+            _instance.Listen(incoming => window.Dispatcher.BeginInvoke(() => window.ReceiveFiles(incoming)));
         window.Show();
 
         if (paths.Length > 0)

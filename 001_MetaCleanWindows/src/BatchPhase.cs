@@ -10,5 +10,7 @@ public enum BatchPhase
     Ready,
     Cleaning,
     Complete,
-    Canceled
+    Canceled,
+    /// <summary>A scan or clean ended on an unexpected error; Error holds it.</summary>
+    Failed
 }

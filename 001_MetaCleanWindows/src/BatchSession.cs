@@ -1,3 +1,4 @@
+using System.IO;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using MetaClean.Core;
@@ -59,7 +60,7 @@ public sealed class BatchSession
     public bool IncludePreviousOutputs { get; set; }
     public bool IncludedPreviousOutputsAtScan { get; private set; }
     public DateTimeOffset? ScannedAt { get; private set; }
-    public BatchPhase Phase { get; private set; } = BatchPhase.NotScanned;
+    public BatchPhase Phase { get; private set; } = BatchPhase.Empty;
     public string? Error { get; private set; }
     public int ProcessedCount { get; private set; }
     public bool Busy => Phase is BatchPhase.Scanning or BatchPhase.Cleaning;
@@ -114,9 +115,9 @@ public sealed class BatchSession
     // but not run are simply reconsidered.
     private void ResetForOptions()
     {
-        // Only Candidate and Clean files are re-rated. Cleaned, failed and skipped files keep
+        // Only Candidate and NoTargets files are re-rated. Cleaned, failed and skipped files keep
         // their verdict.
-        foreach (var file in _files.Where(f => f.Inspection is not null && f.State is BatchFileState.Candidate or BatchFileState.Clean))
+        foreach (var file in _files.Where(f => f.Inspection is not null && f.State is BatchFileState.Candidate or BatchFileState.NoTargets))
             Classify(file);
         Signal();
     }
@@ -132,8 +133,8 @@ public sealed class BatchSession
             file.TargetCount = Options.HasSelections
                 ? CleaningPlanner.Plan(file.SourcePath, Options, inspection.Metadata).Targets.Count
                 : 0;
-            var credentials = Options.RemoveCredentials && inspection.Credentials.Status != CredentialStatus.NotPresent;
-            file.State = file.TargetCount > 0 || credentials ? BatchFileState.Candidate : BatchFileState.Clean;
+            var credentials = Options.RemoveCredentials && inspection.Credentials.Status != CredentialStatus.Absent;
+            file.State = file.TargetCount > 0 || credentials ? BatchFileState.Candidate : BatchFileState.NoTargets;
             // Re-rating discards manual deselection: every candidate starts selected again.
             file.Selected = file.State == BatchFileState.Candidate;
             file.Error = null;
@@ -236,6 +237,7 @@ public sealed class BatchSession
         {
             if (generation == _generation) Phase = BatchPhase.Canceled;
         }
+        catch (Exception e) when (generation == _generation) { Phase = BatchPhase.Failed; Error = e.Message; throw; }
         finally
         {
             // The nested finally blocks make sure the token is disposed and CloseAsync is released
@@ -303,6 +305,7 @@ public sealed class BatchSession
         {
             if (generation == _generation) Phase = BatchPhase.Canceled;
         }
+        catch (Exception e) when (generation == _generation) { Phase = BatchPhase.Failed; Error = e.Message; throw; }
         finally
         {
             try { if (generation == _generation) { _operation = null; Signal(); } }
@@ -384,7 +387,7 @@ public sealed class BatchSession
                     result = await _media.CleanAsync(file.SourcePath, options, null, cts.Token);
                     // An unverified result is never exported. The finally block still discards the
                     // staged copy.
-                    if (result.Verification.Status != VerificationStatus.Verified)
+                    if (result.Verification.Status != VerificationStatus.Passed)
                         throw new MetadataException("Verification did not pass");
                     file.Verification = result.Verification;
                     // Only one spot exists that may be taken: the next free clean_ name.
@@ -436,6 +439,7 @@ public sealed class BatchSession
         {
             if (generation == _generation) Phase = BatchPhase.Canceled;
         }
+        catch (Exception e) when (generation == _generation) { Phase = BatchPhase.Failed; Error = e.Message; throw; }
         finally
         {
             try

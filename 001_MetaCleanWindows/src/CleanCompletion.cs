@@ -1,5 +1,3 @@
-using MetaClean.Cleaning;
-
 namespace MetaClean.Windows;
 
 /// <summary>The outcome of a clean run and whether every requested copy was verified.</summary>

@@ -1,5 +1,4 @@
 using System.IO;
-using MetaClean.Cleaning;
 
 namespace MetaClean.Windows;
 

@@ -40,6 +40,13 @@ public sealed class DocumentSelection
                 (Preset == "All metadata" || Preset == "Privacy" && f.Category is "privacy" or "credentials" or "ai" ||
                  Preset == "AI & credentials" && f.Category is "credentials" or "ai")))
             .Select(f => f.Id).ToArray();
+    /// <summary>Switches to a preset and checks exactly the details it takes from this report.</summary>
+    public void Select(string preset, DocumentInspection report)
+    {
+        Preset = preset;
+        SelectedIds = [.. For(report)];
+    }
+    public bool Contains(DocumentInspection report, DocumentField field) => For(report).Contains(field.Id);
     // Entering Custom preserves the preset selection but detaches from
     // category switches.
     public void Toggle(DocumentInspection report, string id, bool selected)

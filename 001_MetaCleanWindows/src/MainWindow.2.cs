@@ -103,7 +103,7 @@ public partial class MainWindow
         var licenseStack = Stack(0);
         // Until the license state is known, the pill shows "Checking…" in a neutral tone, whatever
         // Active reports.
-        var tone = Active ? Tone.Positive : Tone.Warning;
+        var tone = Active ? Tone.Success : Tone.Warning;
         licenseStack.Children.Add(SectionHeader(
             "License",
             null,
@@ -226,7 +226,7 @@ public partial class MainWindow
             toolName.VerticalAlignment = VerticalAlignment.Center;
             row.Children.Add(toolName);
             var state = Pill(location is null ? "Not found" : "Available",
-                location is null ? Tone.Warning : Tone.Positive);
+                location is null ? Tone.Warning : Tone.Success);
             Grid.SetColumn(state, 1);
             row.Children.Add(state);
             rows2.Add(row);
@@ -352,7 +352,7 @@ public partial class MainWindow
                 _batchOffset = 0;
                 ShowViews(false, true);
                 Render();
-                await Safe(() => _batch.OpenFolderAsync(path));
+                await Safe(() => _batch.ScanAsync(path));
             }
             else if (IsTextFile(path))
             {
@@ -396,7 +396,7 @@ public partial class MainWindow
         _batchOffset = 0;
         ShowViews(false, true);
         Render();
-        await Safe(() => _batch.OpenFilesAsync(others));
+        await Safe(() => _batch.ScanFilesAsync(others));
     }
 
     private async Task OpenFromBatchAsync(BatchFile file)

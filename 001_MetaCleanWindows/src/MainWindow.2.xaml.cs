@@ -1,4 +1,7 @@
 using System.Collections;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Windows.Automation.Peers;
@@ -498,4 +501,353 @@ public partial class MainWindow : Window
         stack.Children.Add(foot);
         return stack;
     }
+
+    /// <summary>What the watch page shows and the actions it offers, gathered from the watch service.</summary>
+    private sealed class WatchPageModel
+    {
+        public string Subtitle { get; init; } = "";
+        public bool IsOn { get; init; }
+        public bool CanToggle { get; init; }
+        public string ToggleName { get; init; } = "";
+        public Func<bool, Task> Toggle { get; init; } = _ => Task.CompletedTask;
+        public int Pending { get; init; }
+        public string PendingTitle { get; init; } = "";
+        public string PendingDetail { get; init; } = "";
+        public Func<Task> OpenPending { get; init; } = () => Task.CompletedTask;
+        public bool CanOpenPending { get; init; }
+        public FrameworkElement? Completion { get; init; }
+        public bool Ready { get; init; }
+        public bool Paused { get; init; }
+        public IReadOnlyList<WatchRoot> Roots { get; init; } = [];
+        public Func<Task> TogglePause { get; init; } = () => Task.CompletedTask;
+        public bool CanPause { get; init; }
+        public Func<Task> Add { get; init; } = () => Task.CompletedTask;
+        public bool CanAdd { get; init; }
+        public string EmptyHint { get; init; } = "";
+        public Func<string, Task> Remove { get; init; } = _ => Task.CompletedTask;
+        public bool CanRemove { get; init; }
+        public string TriggerTitle { get; init; } = "";
+        public string? TriggerDetail { get; init; }
+        public UIElement? TriggerControl { get; init; }
+        public IEnumerable<string> Problems { get; init; } = [];
+    }
+
+    private int _watchSidebarPendingCount;
+
+    private WatchPageModel WatchModel()
+    {
+        var watch = _watch!;
+        var pending = watch.Pending.Count;
+        FrameworkElement? completion = null;
+        if (_watchPageCompletion is { } done)
+        {
+            completion = CleanSuccessBanner(done.VerifiedExports, _watchPageAnimate, null,
+                $"{done.VerifiedExports} clean {(done.VerifiedExports == 1 ? "copy" : "copies")} saved");
+            _watchPageAnimate = false;
+        }
+        return new WatchPageModel
+        {
+            Subtitle = "New photos and videos in these folders are checked as they arrive. You decide what happens to each.",
+            IsOn = watch.Enabled,
+            CanToggle = Active && _watchReady && (watch.Enabled || watch.Roots.Count > 0),
+            ToggleName = "Watch folders",
+            Toggle = on => Safe(() => watch.SetEnabledAsync(on)),
+            Pending = pending,
+            PendingTitle = pending == 1 ? "1 file needs review" : $"{pending} files need review",
+            PendingDetail = "Found in your watched folders. Nothing changes until you decide.",
+            OpenPending = () => { OpenWatchPrompt(watch.Pending); return Task.CompletedTask; },
+            CanOpenPending = CanDecideWatch && !_watchPromptWorking,
+            Completion = completion,
+            Ready = _watchReady,
+            Paused = watch.Paused,
+            Roots = watch.Roots,
+            TogglePause = () => Safe(() => watch.SetPausedAsync(!watch.Paused)),
+            CanPause = Active && !_watchPromptWorking,
+            Add = AddWatchFolderAsync,
+            CanAdd = Active && _watchReady,
+            EmptyHint = "No folders yet. Add one, and photos and videos saved there from now on are checked.",
+            Remove = path => Safe(() => watch.RemoveRootAsync(path)),
+            CanRemove = _watchReady && !_watchPromptWorking,
+            TriggerTitle = "What counts as a finding",
+            TriggerDetail = watch.UsesCustomDetection
+                ? "Only the kinds of detail you chose."
+                : "Private details: Content Credentials and AI labels, location, personal details and the camera.",
+            TriggerControl = WatchDetectionControl(watch),
+            Problems = new[] { watch.Status, _watchActionError }.OfType<string>()
+        };
+    }
+
+    private static readonly (WatchDetectionGroup Group, string Label)[] DetectionChoices =
+    [
+        (WatchDetectionGroup.Credentials, "Content Credentials & AI labels"),
+        (WatchDetectionGroup.Location, "Location"),
+        (WatchDetectionGroup.Privacy, "Personal details"),
+        (WatchDetectionGroup.Device, "Camera & device"),
+        (WatchDetectionGroup.Timestamps, "Dates & times"),
+        (WatchDetectionGroup.Editing, "Editing history"),
+        (WatchDetectionGroup.Descriptive, "Descriptions"),
+        (WatchDetectionGroup.Custom, "Other metadata")
+    ];
+
+    /// <summary>The detection setting: the private-details default, or the kinds the user ticks.</summary>
+    private FrameworkElement WatchDetectionControl(WatchFolderService watch)
+    {
+        var panel = Stack(8, System.Windows.HorizontalAlignment.Right);
+        var custom = watch.UsesCustomDetection;
+        var mode = new ComboBox
+        {
+            ItemsSource = new[] { "Private details", "Kinds I choose" },
+            SelectedIndex = custom ? 1 : 0,
+            MinWidth = 190,
+            MinHeight = 38,
+            IsEnabled = Active && _watchReady,
+            Style = (Style)WpfApplication.Current.FindResource("PresetComboBoxStyle")
+        };
+        System.Windows.Automation.AutomationProperties.SetName(mode, "What counts as a finding");
+        mode.SelectionChanged += async (_, _) =>
+            await Safe(() => watch.SetDetectionAsync(mode.SelectedIndex == 1, watch.CustomDetectionGroups));
+        panel.Children.Add(mode);
+        if (custom)
+        {
+            var chosen = watch.CustomDetectionGroups.ToHashSet();
+            var kinds = new WrapPanel { MaxWidth = 380 };
+            foreach (var (group, label) in DetectionChoices)
+            {
+                var box = new CheckBox { Content = label, IsChecked = chosen.Contains(group), FontSize = 13, Margin = new(0, 0, 14, 6), IsEnabled = mode.IsEnabled };
+                box.Click += async (_, _) =>
+                {
+                    if (box.IsChecked == true) chosen.Add(group); else chosen.Remove(group);
+                    await Safe(() => watch.SetDetectionAsync(true, chosen));
+                };
+                kinds.Children.Add(box);
+            }
+            panel.Children.Add(kinds);
+        }
+        return panel;
+    }
+
+    /// <summary>Follows the watch service: the tray, an open prompt, and the page or its sidebar count.</summary>
+    private void WatchChanged()
+    {
+        if (_closing || _watch is null) return;
+        UpdateWatchTray();
+        // An open prompt that is not deciding follows the pending list, so files decided elsewhere leave it.
+        if (_watchPrompt is not null && !_watchPromptWorking && _watchPromptCompletion is null)
+        {
+            _watchPromptVisible = WatchPromptSelection.Current(_watchPromptVisible, _watch.Pending);
+            if (_watchPromptVisible.Length == 0)
+            {
+                _watchPromptClosingForAction = true;
+                _watchPrompt.Close();
+                _watchPromptClosingForAction = false;
+            }
+            else RenderWatchPrompt();
+        }
+        var pending = _watch.Pending.Count;
+        var countChanged = pending != _watchSidebarPendingCount;
+        _watchSidebarPendingCount = pending;
+        if (_watchVisible || countChanged) Render();
+    }
+
+    /// <summary>A finding waits a moment, so files saved together arrive in one prompt.</summary>
+    private void QueueWatchPrompt(WatchFinding finding)
+    {
+        if (_closing || !Active) return;
+        _watchPromptQueued.Add(finding);
+        _watchPromptTimer.Stop();
+        _watchPromptTimer.Start();
+        if (!IsVisible || WindowState == WindowState.Minimized)
+            _watchTray?.ShowBalloonTip(4000, "MetaShredder", "A new file in a watched folder needs review.", System.Windows.Forms.ToolTipIcon.Info);
+    }
+
+    private void ShowQueuedWatchPrompt()
+    {
+        _watchPromptTimer.Stop();
+        // A decision in progress keeps its list; the new findings join once it has settled.
+        if (_watchPromptWorking)
+        {
+            _watchPromptTimer.Start();
+            return;
+        }
+        var queued = _watchPromptQueued.ToArray();
+        _watchPromptQueued.Clear();
+        OpenWatchPrompt(queued);
+    }
+
+    /// <summary>Shows the findings still pending in the prompt window, opening it when needed.</summary>
+    private void OpenWatchPrompt(IEnumerable<WatchFinding> findings)
+    {
+        if (_watch is null || _closing || !Active) return;
+        // A prompt that shows a finished decision starts over with the new findings.
+        var shown = _watchPromptCompletion is null ? _watchPromptVisible : [];
+        _watchPromptVisible = WatchPromptSelection.Current(shown.Concat(findings), _watch.Pending);
+        if (_watchPromptVisible.Length == 0) return;
+        _watchPromptCompletion = null;
+        _watchPromptProgressMessage = null;
+        if (_watchPrompt is null)
+        {
+            _watchPrompt = new Window
+            {
+                Title = "MetaShredder · New files found",
+                Width = WatchPromptSize.Width,
+                Height = WatchPromptSize.Height,
+                MinWidth = 520,
+                MinHeight = 420,
+                Background = Theme.Canvas,
+                FontFamily = Theme.TextFont
+            };
+            FitDialogToScreen(_watchPrompt);
+            // Closing waits for a running decision, unless the app is closing or an action closes it.
+            _watchPrompt.Closing += (_, e) =>
+                e.Cancel = _watchPromptWorking && !_closing && !_explicitQuit && !_watchPromptClosingForAction;
+            _watchPrompt.Closed += (_, _) =>
+            {
+                _watchPrompt = null;
+                _watchPromptVisible = [];
+                _watchPromptCompletion = null;
+                _watchPromptProgressMessage = null;
+                _watchExpansion.Reset();
+            };
+            RenderWatchPrompt();
+            BringToFront(_watchPrompt);
+        }
+        else
+        {
+            RenderWatchPrompt();
+        }
+    }
+
+    private void RenderWatchPrompt()
+    {
+        if (_watchPrompt is null) return;
+        var root = new Grid();
+        root.RowDefinitions.Add(new() { Height = GridLength.Auto });
+        root.RowDefinitions.Add(new() { Height = new(1, GridUnitType.Star) });
+        root.RowDefinitions.Add(new() { Height = GridLength.Auto });
+
+        if (_watchPromptCompletion is { } done)
+        {
+            var finished = Stack(10, System.Windows.HorizontalAlignment.Center);
+            finished.VerticalAlignment = VerticalAlignment.Center;
+            var check = HeroCheck(72, _watchPromptAnimate);
+            check.HorizontalAlignment = System.Windows.HorizontalAlignment.Center;
+            finished.Children.Add(check);
+            _watchPromptAnimate = false;
+            var headline = GradientHeadline("All clean here!", 26, Theme.SuccessGradient);
+            headline.TextAlignment = TextAlignment.Center;
+            finished.Children.Add(headline);
+            finished.Children.Add(Text($"{done.VerifiedExports} clean {(done.VerifiedExports == 1 ? "copy" : "copies")} saved and verified. The originals are unchanged.",
+                14, null, Theme.InkSecondary, true, TextAlignment.Center));
+            var close = Button("Done", () => _watchPrompt?.Close(), true, true);
+            close.HorizontalAlignment = System.Windows.HorizontalAlignment.Center;
+            close.Margin = new(0, 12, 0, 0);
+            finished.Children.Add(close);
+            Grid.SetRow(finished, 1);
+            root.Children.Add(finished);
+            _watchPrompt.Content = DocumentPromptSurface(root, false);
+            return;
+        }
+
+        _watchExpansion.Synchronize(_watchPromptVisible.Select(finding => finding.Path));
+        var count = _watchPromptVisible.Length;
+        var header = Stack(4);
+        header.Margin = new(0, 0, 0, 16);
+        header.Children.Add(Overline("Watch folders"));
+        header.Children.Add(Text(count == 1 ? "A new file carries hidden details" : $"{count} new files carry hidden details", 22, System.Windows.FontWeights.Bold, null, true));
+        header.Children.Add(Text("Save a clean copy beside the original, or skip it. The original is never changed.", 13, null, Theme.InkSecondary, true));
+        if (_watchPromptProgressMessage is not null)
+        {
+            var progress = Callout(Tone.Success, _watchPromptProgressMessage);
+            progress.Margin = new(0, 10, 0, 0);
+            header.Children.Add(progress);
+        }
+        if (_watchActionError is not null)
+        {
+            var error = Callout(Tone.Warning, _watchActionError);
+            error.Margin = new(0, 10, 0, 0);
+            header.Children.Add(error);
+        }
+        root.Children.Add(header);
+
+        var list = Stack(8, System.Windows.HorizontalAlignment.Stretch);
+        foreach (var finding in _watchPromptVisible)
+            list.Children.Add(WatchFindingCard(finding, perFileActions: count > 1));
+        var scroll = Scroller(list, new Thickness(0, 0, 4, 0));
+        Grid.SetRow(scroll, 1);
+        root.Children.Add(scroll);
+
+        UIElement[] actions;
+        if (count == 1)
+        {
+            var single = new fm { Host = this, Finding = _watchPromptVisible[0] };
+            var details = Link(_watchExpansion.ExpandedPath is null ? "Show details" : "Hide details", () => { });
+            details.Click += single.Toggle_Click;
+            actions =
+            [
+                Button("Save clean copy", single.CleanAsync, CanDecideWatch && !_watchPromptWorking, true),
+                Button("Skip", single.KeepAsync, CanDecideWatch && !_watchPromptWorking),
+                Button("Open in MetaShredder", single.OpenAsync, CanChooseMedia && !_watchPromptWorking),
+                details,
+                ActivityInline(_watchPromptWorking, "Saving…")
+            ];
+        }
+        else
+        {
+            var shown = _watchPromptVisible;
+            actions =
+            [
+                Button($"Save {count} clean copies", () => ApplyWatchDecisionAsync(shown, true, true), CanDecideWatch && !_watchPromptWorking, true),
+                Button("Skip all", () => ApplyWatchDecisionAsync(shown, false, true), CanDecideWatch && !_watchPromptWorking),
+                ActivityInline(_watchPromptWorking, "Saving clean copies…")
+            ];
+        }
+        var footer = ActionRow(actions);
+        footer.Margin = new(0, 16, 0, 0);
+        Grid.SetRow(footer, 2);
+        root.Children.Add(footer);
+        _watchPrompt.Content = DocumentPromptSurface(root, _watchPromptWorking);
+    }
+
+    /// <summary>The watch page's call to review what is waiting.</summary>
+    private static FrameworkElement WatchReviewEntry(int pending, string title, string detail, Func<Task> open, bool canOpen)
+    {
+        var row = new Grid();
+        row.ColumnDefinitions.Add(new() { Width = GridLength.Auto });
+        row.ColumnDefinitions.Add(new() { Width = new(1, GridUnitType.Star) });
+        row.ColumnDefinitions.Add(new() { Width = GridLength.Auto });
+        var count = Pill(pending.ToString(), Tone.Danger);
+        count.Margin = new(0, 0, 14, 0);
+        row.Children.Add(count);
+        var text = Stack(2);
+        text.VerticalAlignment = VerticalAlignment.Center;
+        text.Children.Add(Text(title, 15, System.Windows.FontWeights.SemiBold, null, true));
+        text.Children.Add(Text(detail, 13, null, Theme.InkSecondary, true));
+        Grid.SetColumn(text, 1);
+        row.Children.Add(text);
+        var review = Button("Review…", open, canOpen, true);
+        review.Margin = new(14, 0, 0, 0);
+        Grid.SetColumn(review, 2);
+        row.Children.Add(review);
+        return new Border
+        {
+            Child = row,
+            Background = Theme.Surface,
+            BorderBrush = Theme.Border,
+            BorderThickness = new(1),
+            CornerRadius = new(16),
+            Padding = new(18, 14, 18, 14)
+        };
+    }
+
+    /// <summary>The chip text for a detection reason; unknown reasons show as they are.</summary>
+    private static string FriendlyReason(string reason) => reason switch
+    {
+        "Content Credentials" => "Content Credentials (C2PA)",
+        "AI label" => "AI-generated label",
+        "Location" => "Location (GPS)",
+        _ => reason
+    };
+
+    /// <summary>The short sound that marks verified copies.</summary>
+    private static void PlayCleanChime() => System.Media.SystemSounds.Asterisk.Play();
 }

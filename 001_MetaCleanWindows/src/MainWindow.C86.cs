@@ -234,7 +234,7 @@ public partial class MainWindow
             ticks.Children.Add(tickRow);
         }
         panel.Children.Add(ticks);
-        var unlock = Button("Make it yours · $5", () => OpenPurchasePage(), accent: true);
+        var unlock = Button("Make it yours · $5", () => OpenPurchasePage(), primary: true);
         unlock.FontSize = 15;
         unlock.MinHeight = 48;
         unlock.HorizontalAlignment = HorizontalAlignment.Stretch;

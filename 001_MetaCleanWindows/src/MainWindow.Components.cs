@@ -19,11 +19,11 @@ public partial class MainWindow
         header.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
 
         StackPanel text = Stack(2);
-        text.Children.Add(Text(title, 17, FontWeights.SemiBold, null, maxWidth: true));
+        text.Children.Add(Text(title, 17, FontWeights.SemiBold, null, wrap: true));
         // A blank or whitespace detail adds no second line.
         if (!string.IsNullOrWhiteSpace(detail))
         {
-            text.Children.Add(Text(detail!, 13, tone: Theme.InkSecondary, maxWidth: true));
+            text.Children.Add(Text(detail!, 13, color: Theme.InkSecondary, wrap: true));
         }
         header.Children.Add(text);
 
@@ -42,7 +42,8 @@ public partial class MainWindow
     private static Border ListCard(
         IEnumerable<UIElement> rows,
         Thickness? rowPadding = null,
-        bool stagger = false)
+        bool stagger = false,
+        bool rule = true)
     {
         StackPanel stack = new();
         bool first = true;
@@ -54,7 +55,7 @@ public partial class MainWindow
                 Child = row,
                 Padding = rowPadding ?? new Thickness(18, 13, 18, 13),
                 BorderBrush = Theme.Divider,
-                BorderThickness = new Thickness(0, first ? 0 : 1, 0, 0)
+                BorderThickness = new Thickness(0, first || !rule ? 0 : 1, 0, 0)
             };
             // The row index drives the stagger, so later rows reveal after earlier ones.
             if (stagger) RevealIn(wrapper, index);
@@ -161,9 +162,9 @@ public partial class MainWindow
             row.Children.Add(mark);
 
             StackPanel body = Stack(2);
-            body.Children.Add(Text(check.Name, 14, FontWeights.SemiBold, maxWidth: true));
+            body.Children.Add(Text(check.Name, 14, FontWeights.SemiBold, wrap: true));
             // Failed checks show their detail in the warning colour so the reason stands out.
-            body.Children.Add(Text(check.Detail, 13, tone: check.Passed ? Theme.InkSecondary : Theme.Warning, maxWidth: true));
+            body.Children.Add(Text(check.Detail, 13, color: check.Passed ? Theme.InkSecondary : Theme.Warning, wrap: true));
             Grid.SetColumn(body, 1);
             row.Children.Add(body);
             rows.Add(row);
@@ -184,11 +185,11 @@ public partial class MainWindow
             // affecting others.
             grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
 
-            TextBlock keyText = Text(key, 13, tone: Theme.InkSecondary, maxWidth: true);
+            TextBlock keyText = Text(key, 13, color: Theme.InkSecondary, wrap: true);
             // Only rows after the first get top spacing, so the table starts flush with its
             // container.
             keyText.Margin = new Thickness(0, row == 0 ? 0 : 8, 12, 0);
-            TextBlock valueText = Text(value, 13, FontWeights.Medium, Theme.Ink, maxWidth: true);
+            TextBlock valueText = Text(value, 13, FontWeights.Medium, Theme.Ink, wrap: true);
             valueText.Margin = new Thickness(0, row == 0 ? 0 : 8, 0, 0);
 
             Grid.SetRow(keyText, row);
@@ -235,10 +236,10 @@ public partial class MainWindow
         });
 
         StackPanel content = Stack(2);
-        content.Children.Add(Text(title, 14, FontWeights.SemiBold, foreground, maxWidth: true));
+        content.Children.Add(Text(title, 14, FontWeights.SemiBold, foreground, wrap: true));
         if (!string.IsNullOrWhiteSpace(detail))
         {
-            content.Children.Add(Text(detail!, 13, tone: Theme.Ink, maxWidth: true));
+            content.Children.Add(Text(detail!, 13, color: Theme.Ink, wrap: true));
         }
         Grid.SetColumn(content, 1);
         // The title uses the tone's foreground colour, matching the disc, while the detail stays
@@ -266,7 +267,7 @@ public partial class MainWindow
     /// A spinner followed by a line of text, for reporting progress that happens where there is
     /// already a layout slot to report it in.
     /// </summary>
-    private static FrameworkElement ActivityInline(bool visible, string text)
+    private static FrameworkElement ActivityInline(bool visible = true, string text = "Working…")
     {
         StackPanel row = Row(8);
         FrameworkElement ring = ProgressRing(18, 2.5, visible);
@@ -381,7 +382,7 @@ public partial class MainWindow
         titleText.Margin = new Thickness(0, 10, 0, 0);
         stack.Children.Add(titleText);
 
-        TextBlock detailText = Text(detail, 15, tone: Theme.InkSecondary, maxWidth: true, align: TextAlignment.Center);
+        TextBlock detailText = Text(detail, 15, color: Theme.InkSecondary, wrap: true, align: TextAlignment.Center);
         detailText.Margin = new Thickness(0, 10, 0, 0);
         stack.Children.Add(detailText);
 
@@ -397,7 +398,7 @@ public partial class MainWindow
         // A blank or whitespace footnote adds nothing.
         if (!string.IsNullOrWhiteSpace(footnote))
         {
-            TextBlock footnoteText = Text(footnote, 12, tone: Theme.InkTertiary, maxWidth: true, align: TextAlignment.Center);
+            TextBlock footnoteText = Text(footnote, 12, color: Theme.InkTertiary, wrap: true, align: TextAlignment.Center);
             footnoteText.Margin = new Thickness(0, 18, 0, 0);
             stack.Children.Add(footnoteText);
         }
@@ -533,4 +534,490 @@ public partial class MainWindow
         }
         return stack;
     }
+
+    // MARK: Primitives — text, layout, buttons and surfaces every page is built from.
+
+    /// <summary>Secondary text on neutral surfaces.</summary>
+    private static Brush Muted => Theme.InkSecondary;
+
+    /// <summary>Problems that need a second look without being failures.</summary>
+    private static Brush Orange => Theme.Orange;
+
+    /// <summary>The surface of a plain card.</summary>
+    private static Brush Panel => Theme.Surface;
+
+    /// <summary>
+    /// One line or paragraph of interface text. Without <paramref name="wrap"/> the text keeps to
+    /// one line; with it, it wraps to the width it is given.
+    /// </summary>
+    private static TextBlock Text(string text, double size, FontWeight? weight = null, Brush? color = null,
+        bool wrap = false, TextAlignment align = TextAlignment.Left) => new()
+    {
+        Text = text,
+        FontSize = size,
+        FontWeight = weight ?? FontWeights.Normal,
+        Foreground = color ?? Theme.Ink,
+        FontFamily = size >= 24 ? Theme.DisplayFont : Theme.TextFont,
+        TextWrapping = wrap ? TextWrapping.Wrap : TextWrapping.NoWrap,
+        TextAlignment = align
+    };
+
+    private static StackPanel Stack(double spacing = 0, HorizontalAlignment align = HorizontalAlignment.Stretch)
+    {
+        StackPanel stack = new() { HorizontalAlignment = align };
+        // The gap is applied as each child is added, so callers add children as usual.
+        if (spacing > 0) stack.Loaded += (_, _) => Space(stack, spacing, vertical: true);
+        return stack;
+    }
+
+    private static StackPanel Row(double spacing = 8)
+    {
+        StackPanel row = new() { Orientation = System.Windows.Controls.Orientation.Horizontal };
+        if (spacing > 0) row.Loaded += (_, _) => Space(row, spacing, vertical: false);
+        return row;
+    }
+
+    /// <summary>Puts the gap before every child but the first, keeping any larger margin a caller set.</summary>
+    private static void Space(StackPanel stack, double spacing, bool vertical)
+    {
+        for (int i = 1; i < stack.Children.Count; i++)
+        {
+            if (stack.Children[i] is not FrameworkElement child) continue;
+            Thickness margin = child.Margin;
+            if (vertical && margin.Top < spacing) child.Margin = new Thickness(margin.Left, spacing, margin.Right, margin.Bottom);
+            if (!vertical && margin.Left < spacing) child.Margin = new Thickness(spacing, margin.Top, margin.Right, margin.Bottom);
+        }
+    }
+
+    private static Button Button(string title, Action action, bool enabled = true, bool primary = false)
+    {
+        Button button = new()
+        {
+            Content = title,
+            Template = ButtonTemplate,
+            IsEnabled = enabled,
+            MinHeight = 38,
+            Padding = new Thickness(16, 7, 16, 7),
+            FontSize = 13,
+            FontWeight = FontWeights.SemiBold,
+            FontFamily = Theme.TextFont,
+            Cursor = System.Windows.Input.Cursors.Hand,
+            Background = primary ? Theme.AccentGradient : Theme.Surface,
+            Foreground = primary ? Brushes.White : Theme.Ink,
+            BorderBrush = primary ? Brushes.Transparent : Theme.BorderStrong,
+            BorderThickness = new Thickness(1)
+        };
+        button.SetResourceReference(FocusVisualStyleProperty, "NavigationKeyboardFocusVisualStyle");
+        button.Click += (_, _) => action();
+        return button;
+    }
+
+    /// <summary>A button whose work is asynchronous; it stays disabled until that work ends.</summary>
+    private static Button Button(string title, Func<Task> action, bool enabled = true, bool primary = false)
+    {
+        Button button = null!;
+        button = Button(title, async () =>
+        {
+            bool wasEnabled = button.IsEnabled;
+            button.IsEnabled = false;
+            try { await action(); }
+            finally { button.IsEnabled = wasEnabled; }
+        }, enabled, primary);
+        return button;
+    }
+
+    /// <summary>The compact button of document cards and prompts.</summary>
+    private static Button DocumentButton(string title, Action action, bool enabled = true, bool primary = false)
+    {
+        Button button = Button(title, action, enabled, primary);
+        button.MinHeight = 34;
+        button.Padding = new Thickness(14, 5, 14, 5);
+        return button;
+    }
+
+    private static Button DocumentButton(string title, Func<Task> action, bool enabled = true, bool primary = false)
+    {
+        Button button = Button(title, action, enabled, primary);
+        button.MinHeight = 34;
+        button.Padding = new Thickness(14, 5, 14, 5);
+        return button;
+    }
+
+    /// <summary>A text-only action in the accent colour.</summary>
+    private static Button Link(string title, Action action, bool enabled = true)
+    {
+        Button link = new()
+        {
+            Content = title,
+            Template = CompletedDocumentToggleTemplate,
+            Background = Brushes.Transparent,
+            Foreground = enabled ? Theme.AccentText : Theme.InkTertiary,
+            FontSize = 13,
+            FontWeight = FontWeights.SemiBold,
+            IsEnabled = enabled,
+            MinHeight = 28,
+            Padding = new Thickness(2),
+            Cursor = System.Windows.Input.Cursors.Hand
+        };
+        link.SetResourceReference(FocusVisualStyleProperty, "NavigationKeyboardFocusVisualStyle");
+        link.Click += (_, _) => action();
+        return link;
+    }
+
+    private static Border Pill(string text, Tone tone)
+    {
+        (Brush ring, Brush soft) = ToneBrushes(tone);
+        return new Border
+        {
+            Child = Text(text, 12, FontWeights.SemiBold, tone == Tone.Neutral ? Theme.InkSecondary : ring),
+            Background = soft,
+            CornerRadius = new CornerRadius(10),
+            Padding = new Thickness(9, 3, 9, 4),
+            VerticalAlignment = VerticalAlignment.Center,
+            HorizontalAlignment = HorizontalAlignment.Left
+        };
+    }
+
+    private static Border Card(UIElement child, Brush background) => new()
+    {
+        Child = child,
+        Background = background,
+        CornerRadius = new CornerRadius(16),
+        Padding = new Thickness(20)
+    };
+
+    private static Border SectionCard(UIElement child, double padding) => new()
+    {
+        Child = child,
+        Background = Theme.Surface,
+        BorderBrush = Theme.Border,
+        BorderThickness = new Thickness(1),
+        CornerRadius = new CornerRadius(18),
+        Padding = new Thickness(padding)
+    };
+
+    private static Border InsetCard(UIElement child, double padding) => new()
+    {
+        Child = child,
+        Background = Theme.SurfaceAlt,
+        BorderBrush = Theme.Border,
+        BorderThickness = new Thickness(1),
+        CornerRadius = new CornerRadius(14),
+        Padding = new Thickness(padding)
+    };
+
+    /// <summary>A card lifted off the canvas by a soft shadow.</summary>
+    private static Border Floating(UIElement child, Thickness padding) => new()
+    {
+        Child = child,
+        Background = Theme.Surface,
+        BorderBrush = Theme.Border,
+        BorderThickness = new Thickness(1),
+        CornerRadius = new CornerRadius(22),
+        Padding = padding,
+        Effect = new System.Windows.Media.Effects.DropShadowEffect
+        {
+            Color = Theme.ShadowColor, Opacity = 0.12, BlurRadius = 30, ShadowDepth = 8, Direction = 270
+        }
+    };
+
+    /// <summary>Centres a page's content and keeps it to a readable width.</summary>
+    private static FrameworkElement WorkspaceSurface(FrameworkElement child, double maxWidth)
+    {
+        child.MaxWidth = maxWidth;
+        child.HorizontalAlignment = HorizontalAlignment.Stretch;
+        return new Border { Child = child, HorizontalAlignment = HorizontalAlignment.Center, MaxWidth = maxWidth, MinWidth = Math.Min(maxWidth, 360) };
+    }
+
+    /// <summary>A whole page that scrolls vertically on the canvas.</summary>
+    private static ScrollViewer PageScroller(UIElement child, Thickness padding)
+    {
+        ScrollViewer scroll = Scroller(child, padding);
+        scroll.Background = Theme.Canvas;
+        return scroll;
+    }
+
+    private static ScrollViewer Scroller(UIElement content, Thickness padding) => new()
+    {
+        Content = content,
+        Padding = padding,
+        VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
+        HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled,
+        Focusable = false
+    };
+
+    private static Thickness Pad(double uniform) => new(uniform);
+
+    /// <summary>The centred card an empty page opens with.</summary>
+    private static FrameworkElement WelcomeCard(UIElement content)
+    {
+        Border card = Floating(content, new Thickness(40, 40, 40, 36));
+        card.MaxWidth = 640;
+        card.HorizontalAlignment = HorizontalAlignment.Center;
+        card.VerticalAlignment = VerticalAlignment.Center;
+        return card;
+    }
+
+    private static FrameworkElement PageHeader(string title, string? subtitle, params UIElement?[] trailing)
+    {
+        Grid header = new();
+        header.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        header.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        StackPanel text = Stack(4);
+        text.Children.Add(Text(title, 26, FontWeights.Bold, null, true));
+        if (!string.IsNullOrWhiteSpace(subtitle)) text.Children.Add(Text(subtitle!, 14, null, Theme.InkSecondary, true));
+        header.Children.Add(text);
+        // Null entries are left out, so a caller can pass an optional action in place.
+        WrapPanel actions = ActionRow(trailing.OfType<UIElement>().ToArray());
+        actions.Margin = new Thickness(16, 0, 0, 0);
+        Grid.SetColumn(actions, 1);
+        header.Children.Add(actions);
+        return header;
+    }
+
+    /// <summary>A small uppercase label above a group.</summary>
+    private static TextBlock Overline(string text)
+    {
+        TextBlock overline = Text(text.ToUpperInvariant(), 11, FontWeights.Bold, Theme.InkTertiary);
+        overline.Margin = new Thickness(0);
+        return overline;
+    }
+
+    /// <summary>The line icons of the sidebar and lists, drawn on a 16-unit grid.</summary>
+    private static FrameworkElement SidebarIcon(string name, double size, Brush color) => new Path
+    {
+        Data = Geometry.Parse(name switch
+        {
+            "folder" => "M1.5,4 L6,4 L7.5,5.5 L14.5,5.5 L14.5,13 L1.5,13 Z",
+            "eye" => "M1,8 C3.5,3.5 12.5,3.5 15,8 C12.5,12.5 3.5,12.5 1,8 Z M8,6 A2,2 0 1 1 7.99,6 Z",
+            "lock" => "M3.5,7 L12.5,7 L12.5,14 L3.5,14 Z M5.5,7 L5.5,4.5 C5.5,1.5 10.5,1.5 10.5,4.5 L10.5,7",
+            "photo" => "M1.5,3 L14.5,3 L14.5,13 L1.5,13 Z M1.5,11 L5.5,7 L9,10.5 L11,8.5 L14.5,12",
+            "document" => "M3,1.5 L9.5,1.5 L13,5 L13,14.5 L3,14.5 Z M9.5,1.5 L9.5,5 L13,5 M5.5,8.5 L10.5,8.5 M5.5,11 L10.5,11",
+            "text" => "M2.5,3 L13.5,3 M8,3 L8,13.5 M5.5,13.5 L10.5,13.5",
+            "stack" => "M8,1.5 L14.5,5 L8,8.5 L1.5,5 Z M1.5,8 L8,11.5 L14.5,8 M1.5,11 L8,14.5 L14.5,11",
+            "gear" => "M8,5.5 A2.5,2.5 0 1 1 7.99,5.5 Z M8,1 L8,3 M8,13 L8,15 M1,8 L3,8 M13,8 L15,8 M3,3 L4.5,4.5 M11.5,11.5 L13,13 M13,3 L11.5,4.5 M4.5,11.5 L3,13",
+            "key" => "M5,8 A3,3 0 1 1 4.99,8 Z M8,8 L15,8 L15,10.5 M12.5,8 L12.5,10",
+            _ => "M2,2 L14,2 L14,14 L2,14 Z"
+        }),
+        Stroke = color,
+        StrokeThickness = 1.4,
+        StrokeLineJoin = PenLineJoin.Round,
+        StrokeStartLineCap = PenLineCap.Round,
+        StrokeEndLineCap = PenLineCap.Round,
+        Width = size,
+        Height = size,
+        Stretch = Stretch.Uniform,
+        VerticalAlignment = VerticalAlignment.Center
+    };
+
+    /// <summary>The mark: a rounded tile in the brand gradient with a sweeping clean stroke.</summary>
+    private static FrameworkElement Brand(double size)
+    {
+        Grid mark = new() { Width = size, Height = size };
+        mark.Children.Add(new Border { Background = Theme.AccentGradient, CornerRadius = new CornerRadius(size * 0.28) });
+        mark.Children.Add(new Path
+        {
+            Data = Geometry.Parse("M28,52 L44,68 L74,34"),
+            Stroke = Brushes.White,
+            StrokeThickness = 9,
+            StrokeStartLineCap = PenLineCap.Round,
+            StrokeEndLineCap = PenLineCap.Round,
+            StrokeLineJoin = PenLineJoin.Round,
+            Stretch = Stretch.Uniform,
+            Margin = new Thickness(size * 0.24)
+        });
+        return mark;
+    }
+
+    /// <summary>A count with its noun: 1 document, 3 documents.</summary>
+    private static string DocumentCount(int count, string singular = "document", string plural = "documents")
+        => $"{count} {(count == 1 ? singular : plural)}";
+
+    /// <summary>The strong and the soft colour of each tone.</summary>
+    private static (Brush Ring, Brush Soft) ToneBrushes(Tone tone) => tone switch
+    {
+        Tone.Accent => (Theme.Accent, Theme.AccentSoft),
+        Tone.Success => (Theme.Success, Theme.SuccessSoft),
+        Tone.Warning => (Theme.Warning, Theme.WarningSoft),
+        Tone.Danger => (Theme.Danger, Theme.DangerSoft),
+        Tone.Violet => (Theme.Violet, Theme.VioletSoft),
+        Tone.Orange => (Theme.Orange, Theme.OrangeSoft),
+        Tone.Blue or Tone.Info => (Theme.Blue, Theme.BlueSoft),
+        _ => (Theme.InkTertiary, Theme.NeutralSoft)
+    };
+
+    /// <summary>A photo's own picture, decoded small, with rounded corners.</summary>
+    private static Border MediaThumbnail(string path, double width, double height, double cornerRadius)
+    {
+        Border frame = new()
+        {
+            Width = width,
+            Height = height,
+            CornerRadius = new CornerRadius(cornerRadius),
+            Background = Theme.SurfaceAlt,
+            BorderBrush = Theme.Border,
+            BorderThickness = new Thickness(1)
+        };
+        try
+        {
+            // Decoding at the displayed size keeps a list of large photos light; OnLoad closes the
+            // file straight away so the photo can still be cleaned or moved.
+            var image = new System.Windows.Media.Imaging.BitmapImage();
+            image.BeginInit();
+            image.UriSource = new Uri(path);
+            image.DecodePixelWidth = (int)Math.Ceiling(width * 2);
+            image.CacheOption = System.Windows.Media.Imaging.BitmapCacheOption.OnLoad;
+            image.EndInit();
+            image.Freeze();
+            frame.Background = new ImageBrush(image) { Stretch = Stretch.UniformToFill };
+        }
+        catch (Exception)
+        {
+            // A format Windows cannot decode (HEIC without the extension, RAW) keeps the plain tile.
+        }
+        return frame;
+    }
+
+    /// <summary>Scrolls by a fixed distance per wheel notch, whatever the content's height.</summary>
+    private static void NormalizeWheel(ScrollViewer scroll) =>
+        scroll.PreviewMouseWheel += (_, e) =>
+        {
+            scroll.ScrollToVerticalOffset(scroll.VerticalOffset - e.Delta * 0.6);
+            e.Handled = true;
+        };
+
+    /// <summary>The frame of the document and watch prompt windows.</summary>
+    private static object DocumentPromptSurface(UIElement content, bool working)
+    {
+        Border frame = new() { Child = content, Padding = new Thickness(28, 24, 28, 24), Background = Theme.Canvas };
+        // While work runs the prompt keeps its layout but takes no input.
+        frame.IsEnabled = !working;
+        return frame;
+    }
+
+    /// <summary>The success banner after copies were saved and verified.</summary>
+    private static FrameworkElement CleanSuccessBanner(int count, bool animate, UIElement? trailing, string title)
+    {
+        Grid banner = new();
+        banner.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        banner.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        banner.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        FrameworkElement check = HeroCheck(40, animate);
+        check.Margin = new Thickness(-8, -8, 8, -8);
+        banner.Children.Add(check);
+        StackPanel text = Stack(2);
+        text.VerticalAlignment = VerticalAlignment.Center;
+        text.Children.Add(Text(title, 17, FontWeights.SemiBold, Theme.Success, true));
+        text.Children.Add(Text(count == 1 ? "The copy was checked after saving; the original is unchanged." : "Every copy was checked after saving; the originals are unchanged.", 13, null, Theme.InkSecondary, true));
+        Grid.SetColumn(text, 1);
+        banner.Children.Add(text);
+        if (trailing is FrameworkElement action)
+        {
+            action.VerticalAlignment = VerticalAlignment.Center;
+            Grid.SetColumn(action, 2);
+            banner.Children.Add(action);
+        }
+        return new Border { Child = banner, Background = Theme.SuccessSoft, CornerRadius = new CornerRadius(16), Padding = new Thickness(18, 14, 18, 14) };
+    }
+
+    // MARK: Templates — parsed once, on first use, on the interface thread.
+
+    private static ControlTemplate? _buttonTemplate, _toggleTemplate, _switchTemplate, _findingsTemplate;
+    private static Style? _documentFileItemStyle;
+
+    private static T Parse<T>(string xaml) => (T)System.Windows.Markup.XamlReader.Parse(
+        xaml.Replace("XMLNS", "xmlns=\"http://schemas.microsoft.com/winfx/2006/xaml/presentation\" xmlns:x=\"http://schemas.microsoft.com/winfx/2006/xaml\""));
+
+    /// <summary>The rounded button: hover lightens it, disabled fades it.</summary>
+    private static ControlTemplate ButtonTemplate => _buttonTemplate ??= Parse<ControlTemplate>("""
+        <ControlTemplate XMLNS TargetType="Button">
+          <Border x:Name="Chrome" Background="{TemplateBinding Background}" BorderBrush="{TemplateBinding BorderBrush}"
+                  BorderThickness="{TemplateBinding BorderThickness}" CornerRadius="10" Padding="{TemplateBinding Padding}">
+            <ContentPresenter HorizontalAlignment="Center" VerticalAlignment="Center" RecognizesAccessKey="False" />
+          </Border>
+          <ControlTemplate.Triggers>
+            <Trigger Property="IsMouseOver" Value="True"><Setter TargetName="Chrome" Property="Opacity" Value="0.88" /></Trigger>
+            <Trigger Property="IsPressed" Value="True"><Setter TargetName="Chrome" Property="Opacity" Value="0.75" /></Trigger>
+            <Trigger Property="IsEnabled" Value="False"><Setter TargetName="Chrome" Property="Opacity" Value="0.45" /></Trigger>
+          </ControlTemplate.Triggers>
+        </ControlTemplate>
+        """);
+
+    /// <summary>A button with no chrome of its own: rows, disclosure headers and links.</summary>
+    private static ControlTemplate CompletedDocumentToggleTemplate => _toggleTemplate ??= Parse<ControlTemplate>("""
+        <ControlTemplate XMLNS TargetType="Button">
+          <Border x:Name="Chrome" Background="{TemplateBinding Background}" Padding="{TemplateBinding Padding}" CornerRadius="10">
+            <ContentPresenter HorizontalAlignment="{TemplateBinding HorizontalContentAlignment}" VerticalAlignment="Center" RecognizesAccessKey="False" />
+          </Border>
+          <ControlTemplate.Triggers>
+            <Trigger Property="IsMouseOver" Value="True"><Setter TargetName="Chrome" Property="Opacity" Value="0.85" /></Trigger>
+            <Trigger Property="IsEnabled" Value="False"><Setter TargetName="Chrome" Property="Opacity" Value="0.5" /></Trigger>
+          </ControlTemplate.Triggers>
+        </ControlTemplate>
+        """);
+
+    /// <summary>The on/off switch: a track in the toggle's background with a sliding knob, then its label.</summary>
+    private static ControlTemplate WatchSwitchTemplate => _switchTemplate ??= Parse<ControlTemplate>("""
+        <ControlTemplate XMLNS TargetType="ToggleButton">
+          <StackPanel Orientation="Horizontal" Background="Transparent">
+            <Border x:Name="Track" Width="44" Height="24" CornerRadius="12" Background="{TemplateBinding Background}" VerticalAlignment="Center">
+              <Ellipse x:Name="Knob" Width="18" Height="18" Fill="White" Margin="3,0,3,0" HorizontalAlignment="Left" />
+            </Border>
+            <ContentPresenter Margin="10,0,0,0" VerticalAlignment="Center" TextElement.Foreground="{TemplateBinding Foreground}" />
+          </StackPanel>
+          <ControlTemplate.Triggers>
+            <Trigger Property="IsChecked" Value="True"><Setter TargetName="Knob" Property="HorizontalAlignment" Value="Right" /></Trigger>
+            <Trigger Property="IsEnabled" Value="False"><Setter TargetName="Track" Property="Opacity" Value="0.5" /></Trigger>
+          </ControlTemplate.Triggers>
+        </ControlTemplate>
+        """);
+
+    /// <summary>A disclosure: a chevron header that shows or hides the content below it.</summary>
+    private static ControlTemplate DocumentFindingsTemplate => _findingsTemplate ??= Parse<ControlTemplate>("""
+        <ControlTemplate XMLNS TargetType="Expander">
+          <Border Background="{TemplateBinding Background}" CornerRadius="12" Padding="{TemplateBinding Padding}">
+            <DockPanel>
+              <ToggleButton DockPanel.Dock="Top" Content="{TemplateBinding Header}" Cursor="Hand"
+                            IsChecked="{Binding IsExpanded, Mode=TwoWay, RelativeSource={RelativeSource TemplatedParent}}">
+                <ToggleButton.Template>
+                  <ControlTemplate TargetType="ToggleButton">
+                    <Border Background="Transparent" Padding="12,10,12,10">
+                      <DockPanel>
+                        <TextBlock x:Name="Chevron" Text="›" FontSize="16" Foreground="#94A1A8" Width="22" VerticalAlignment="Center" />
+                        <ContentPresenter VerticalAlignment="Center" />
+                      </DockPanel>
+                    </Border>
+                    <ControlTemplate.Triggers>
+                      <Trigger Property="IsChecked" Value="True"><Setter TargetName="Chevron" Property="Text" Value="⌄" /></Trigger>
+                    </ControlTemplate.Triggers>
+                  </ControlTemplate>
+                </ToggleButton.Template>
+              </ToggleButton>
+              <ContentPresenter x:Name="Body" Visibility="Collapsed" Margin="12,0,0,0" />
+            </DockPanel>
+          </Border>
+          <ControlTemplate.Triggers>
+            <Trigger Property="IsExpanded" Value="True"><Setter TargetName="Body" Property="Visibility" Value="Visible" /></Trigger>
+          </ControlTemplate.Triggers>
+        </ControlTemplate>
+        """);
+
+    /// <summary>A file row in the document browser: quiet at rest, tinted when chosen.</summary>
+    private static Style DocumentFileItemStyle => _documentFileItemStyle ??= Parse<Style>("""
+        <Style XMLNS TargetType="ListBoxItem">
+          <Setter Property="Template">
+            <Setter.Value>
+              <ControlTemplate TargetType="ListBoxItem">
+                <Border x:Name="Row" Background="Transparent" CornerRadius="10" Padding="{TemplateBinding Padding}">
+                  <ContentPresenter HorizontalAlignment="{TemplateBinding HorizontalContentAlignment}" />
+                </Border>
+                <ControlTemplate.Triggers>
+                  <Trigger Property="IsMouseOver" Value="True"><Setter TargetName="Row" Property="Background" Value="#EEF2F5" /></Trigger>
+                  <Trigger Property="IsSelected" Value="True"><Setter TargetName="Row" Property="Background" Value="#E5F6F7" /></Trigger>
+                </ControlTemplate.Triggers>
+              </ControlTemplate>
+            </Setter.Value>
+          </Setter>
+        </Style>
+        """);
 }

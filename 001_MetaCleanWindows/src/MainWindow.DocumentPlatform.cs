@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Media;
-using MetaClean.Core.Documents;
 using Microsoft.Win32;
 
 namespace MetaClean.Windows;
@@ -93,7 +92,7 @@ public partial class MainWindow
             refresh();
         };
         row.Children.Add(presets);controls.Children.Add(row);
-        controls.Children.Add(Text(DocumentPresetExplanation(selection.Preset),12,foreground:Muted));
+        controls.Children.Add(Text(DocumentPresetExplanation(selection.Preset),12,color:Muted));
         panel.Children.Add(new Border{Child=controls,Background=Theme.SurfaceAlt,BorderBrush=Theme.Border,
             BorderThickness=new Thickness(1),CornerRadius=new CornerRadius(10),Padding=new Thickness(14)});
         // The count and pill reflect the selection as it was when the panel was built; refresh()
@@ -133,9 +132,9 @@ public partial class MainWindow
             var stack=Stack(4,HorizontalAlignment.Stretch);
             if(group.Key=="Embedded images")stack.Children.Add(Text(defaults
                 ?"Apply these choices to supported JPEG and PNG photos when found."
-                :"Select photo details to remove. Image appearance is preserved.",12,foreground:Muted));
+                :"Select photo details to remove. Image appearance is preserved.",12,color:Muted));
             if(group.Key=="Content changes")stack.Children.Add(Text("These choices change document content. Presets keep them off; choose each one explicitly.",
-                12,foreground:Muted));
+                12,color:Muted));
             var key=(defaults?"defaults:"+report.Format:report.SourceSha256)+":"+group.Key;
             bool sensitiveOpen;
             if(group.Key=="Embedded images"&&!defaults)stack.Children.Add(ImageTree(group.ToArray()));
@@ -170,13 +169,13 @@ public partial class MainWindow
                 panelRow.Margin=new Thickness(0,8,0,0);panel.Children.Add(panelRow);
             }
         }
-        if(report.Fields.Length==0)panel.Children.Add(Text("No supported document details were detected by this check.",13,foreground:Muted));
+        if(report.Fields.Length==0)panel.Children.Add(Text("No supported document details were detected by this check.",13,color:Muted));
         // This photo-tool notice is dropped by prefix; other warnings show muted when
         // informational, orange otherwise.
         foreach(var warning in report.Warnings.Where(w=>!w.StartsWith(
             "Embedded JPEG/PNG photo metadata is inspected when the bundled photo tool is available.",
             StringComparison.Ordinal)))
-            panel.Children.Add(Text(warning,12,foreground:DocumentWarningIsInformational(warning)?Muted:Orange));
+            panel.Children.Add(Text(warning,12,color:DocumentWarningIsInformational(warning)?Muted:Orange));
         foreach(var blocker in report.Blockers)
             panel.Children.Insert(0,Text(blocker,12,FontWeights.Medium,Orange));
         return panel;
@@ -240,7 +239,7 @@ public partial class MainWindow
         var header=new WrapPanel{Orientation=Orientation.Horizontal};
         var heading=Text(title,nested?13:15,nested?FontWeights.Medium:FontWeights.SemiBold);
         heading.Margin=new Thickness(0,0,12,0);header.Children.Add(heading);
-        var counts=Text(found+" "+(available?"available":"found")+" · "+selected+" selected",11,foreground:Muted);
+        var counts=Text(found+" "+(available?"available":"found")+" · "+selected+" selected",11,color:Muted);
         counts.Margin=new Thickness(0,2,0,0);header.Children.Add(counts);
         content.Margin=new Thickness(0,0,10,9);
         // Loose text rows are re-inserted at the same index with a 34-pixel left margin so they

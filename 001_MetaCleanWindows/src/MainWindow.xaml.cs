@@ -359,17 +359,15 @@ public partial class MainWindow : Window
 
     static List<Exposure> MediaExposures(InspectionReport report)
     {
-        // A report-level location counts as one more Location finding on top of the itemised ones.
         int InCategory(MetadataCategory category) =>
-            report.Findings.Count(f => f.Category == category) +
-            (category == MetadataCategory.Location ? (report.Location is null ? 0 : 1) : 0);
+            report.Metadata.Count(f => f.Category == category);
 
         // Entries are added in a fixed order from high to low risk; categories with nothing found
         // are left out.
         var found = new List<Exposure>();
         if (WatchSignal.DetectionReasons(report).Count > 0 ||
-            report.Credentials.Status is CredentialStatus.IssuerDeclaredDigitalCapture
-                or CredentialStatus.IssuerDeclaredAI or CredentialStatus.IssuerSigned)
+            report.Credentials.Status is CredentialStatus.Valid
+                or CredentialStatus.Invalid or CredentialStatus.PresentUnvalidated)
         {
             // Detection reasons or an issuer-declared status alone are enough to flag credentials,
             // so the count is raised to at least 1 even when no Credentials findings exist.
@@ -379,11 +377,11 @@ public partial class MainWindow : Window
         if (location > 0) found.Add(new("Location (GPS)", location, RiskLevel.High));
         var device = InCategory(MetadataCategory.Device);
         if (device > 0) found.Add(new("Camera & device", device, RiskLevel.Medium));
-        var people = InCategory(MetadataCategory.Personal);
+        var people = InCategory(MetadataCategory.Privacy);
         if (people > 0) found.Add(new("Personal & rights", people, RiskLevel.Medium));
-        var history = InCategory(MetadataCategory.EditingHistory);
+        var history = InCategory(MetadataCategory.Editing);
         if (history > 0) found.Add(new("Software & editing history", history, RiskLevel.Medium));
-        var dates = InCategory(MetadataCategory.Dates);
+        var dates = InCategory(MetadataCategory.Timestamps);
         if (dates > 0) found.Add(new("Dates & times", dates, RiskLevel.Low));
         return found;
     }

@@ -32,7 +32,7 @@ internal sealed class SerializedMediaService(IMediaService inner) : IMediaServic
         => Run(() => inner.InspectAsync(path, ct), ct);
 
     public Task<VerifiedCleanResult> CleanAsync(string path, CleaningOptions options,
-        IProgress<ProcessingStage> progress, CancellationToken ct)
+        IProgress<ProcessingStage>? progress, CancellationToken ct)
         => Run(() => inner.CleanAsync(path, options, progress, ct), ct);
 
     public Task<string> ExportAsync(VerifiedCleanResult result, string destination, CancellationToken ct)

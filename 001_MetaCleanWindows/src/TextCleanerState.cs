@@ -51,7 +51,7 @@ public sealed class TextCleanerState
 
     /// <summary>The hidden characters found, not counting variation selectors.</summary>
     public int HiddenTotal =>
-        Scan.Counts.Where(p => p.Key != HiddenCharacterKind.Variation).Sum(p => p.Value);
+        Scan.Counts.Where(p => p.Key != HiddenCharacterKind.HiddenData).Sum(p => p.Value);
 
     /// <summary>How many removable characters would go.</summary>
     public int Removing => Scan.Counts.Where(p => Chosen.Contains(p.Key)).Sum(p => p.Value);
@@ -77,8 +77,8 @@ public sealed class TextCleanerState
     {
         // Variation selectors are excluded from the receipt, in line with HiddenTotal. For
         // example, removing 5 characters of which 2 are selectors records 3.
-        var removed = Removing - (Chosen.Contains(HiddenCharacterKind.Variation)
-            ? Scan.Counts.GetValueOrDefault(HiddenCharacterKind.Variation) : 0);
+        var removed = Removing - (Chosen.Contains(HiddenCharacterKind.HiddenData)
+            ? Scan.Counts.GetValueOrDefault(HiddenCharacterKind.HiddenData) : 0);
         // The flag must be raised before the assignment so the setter does not reset JustCleaned.
         _applying = true;
         Text = Cleaned;

@@ -12,5 +12,6 @@ public enum Tone
     Danger,
     Violet,
     Orange,
-    Blue
+    Blue,
+    Info
 }

@@ -47,15 +47,15 @@ public sealed partial class WatchFolderService : IAsyncDisposable
     public bool UsesCustomDetection { get { lock (_gate) return _state.Preset == WatchPreset.Custom; } }
     public IReadOnlySet<WatchDetectionGroup> CustomDetectionGroups
     {
-        get { lock (_gate) { var groups = _state.CustomDetectionGroups ?? new() { WatchDetectionGroup.Private }; return new HashSet<WatchDetectionGroup>(groups); } }
+        get { lock (_gate) { var groups = _state.CustomDetectionGroups ?? new() { WatchDetectionGroup.Privacy }; return new HashSet<WatchDetectionGroup>(groups); } }
     }
     private HashSet<WatchDetectionGroup> DetectionGroups()
     {
         if (_state.Preset != WatchPreset.Custom)
         {
-            return new() { WatchDetectionGroup.Private };
+            return new() { WatchDetectionGroup.Privacy };
         }
-        var groups = _state.CustomDetectionGroups ?? new() { WatchDetectionGroup.Private };
+        var groups = _state.CustomDetectionGroups ?? new() { WatchDetectionGroup.Privacy };
         return new(groups);
     }
     public IReadOnlyList<WatchRoot> Roots
@@ -397,9 +397,9 @@ public sealed partial class WatchFolderService : IAsyncDisposable
                 string json = await File.ReadAllTextAsync(statePath, ct);
                 var state = JsonSerializer.Deserialize<SavedState>(json) ?? new();
                 state.Roots = state.Roots.Select(CanonicalRoot).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
-                state.Pending = state.Pending.Where(x => IsSafe(OwningRoot(x.Key)!, x.Key))
+                state.Pending = state.Pending.Where(x => state.Roots.FirstOrDefault(root => IsWithin(root, x.Key)) is { } root && IsSafe(root, x.Key))
                     .ToDictionary(x => x.Key, x => x.Value, StringComparer.OrdinalIgnoreCase);
-                state.CustomDetectionGroups ??= new() { WatchDetectionGroup.Private };
+                state.CustomDetectionGroups ??= new() { WatchDetectionGroup.Privacy };
                 _state = state;
             }
             else if (File.Exists(_statePath))
@@ -407,9 +407,9 @@ public sealed partial class WatchFolderService : IAsyncDisposable
                 string json = await File.ReadAllTextAsync(_statePath, ct);
                 var state = JsonSerializer.Deserialize<SavedState>(json) ?? new();
                 state.Roots = state.Roots.Select(CanonicalRoot).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
-                state.Pending = state.Pending.Where(x => IsSafe(OwningRoot(x.Key)!, x.Key))
+                state.Pending = state.Pending.Where(x => state.Roots.FirstOrDefault(root => IsWithin(root, x.Key)) is { } root && IsSafe(root, x.Key))
                     .ToDictionary(x => x.Key, x => x.Value, StringComparer.OrdinalIgnoreCase);
-                state.CustomDetectionGroups ??= new() { WatchDetectionGroup.Private };
+                state.CustomDetectionGroups ??= new() { WatchDetectionGroup.Privacy };
                 _state = state;
             }
         }
@@ -419,6 +419,8 @@ public sealed partial class WatchFolderService : IAsyncDisposable
         catch (ArgumentException) { }
         catch (System.Text.RegularExpressions.RegexMatchTimeoutException) { }
         catch (JsonException) { _state = new(); }
+        // Only an enabled watch starts paused (and resumes below); a disabled one must not stay
+        // paused once its first folder turns it on.
         _state.Paused = true;
         _state.CapacityReached = false;
         bool formatBaselines = StampNewFormats();
@@ -545,10 +547,10 @@ public sealed partial class WatchFolderService : IAsyncDisposable
             {
                 // Nothing happens, not even a save, when the mode and groups are unchanged.
                 if (_state.Preset == WatchPreset.Custom == custom
-                    && (chosen is null || chosen.SetEquals(_state.CustomDetectionGroups ?? new() { WatchDetectionGroup.Private })))
+                    && (chosen is null || chosen.SetEquals(_state.CustomDetectionGroups ?? new() { WatchDetectionGroup.Privacy })))
                     return;
                 if (chosen is not null) _state.CustomDetectionGroups = chosen;
-                _state.Preset = custom ? WatchPreset.Custom : WatchPreset.Private;
+                _state.Preset = custom ? WatchPreset.Custom : WatchPreset.PrivacyClean;
                 _settingsRevision++;
                 // Every pending finding is dropped and queued again, so each is judged under the
                 // new rules.

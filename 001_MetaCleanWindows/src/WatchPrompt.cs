@@ -37,14 +37,18 @@ internal sealed class WatchReviewExpansion
         ExpandedPath = synchronized.Count == 1 ? synchronized.First() : null;
     }
 
-    public void Toggle(string path)
+    public bool Toggle(string path)
     {
         // Toggling the open path closes it; any other path replaces it, so at most one is
         // expanded.
         ExpandedPath = string.Equals(ExpandedPath, path, StringComparison.OrdinalIgnoreCase)
             ? null
             : path;
+        return true;
     }
+
+    /// <summary>Opens this path's card, whatever was open before.</summary>
+    public void Focus(string path) => ExpandedPath = path;
 
     public void Reset()
     {

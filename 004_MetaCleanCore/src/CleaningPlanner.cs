@@ -79,7 +79,7 @@ public static class CleaningPlanner
         // cleaning, not to disappear; every other target is expected to be absent.
         var timestamp = (e.Group.Equals("QuickTime", StringComparison.OrdinalIgnoreCase) || e.Group.StartsWith("Track", StringComparison.OrdinalIgnoreCase))
           && (e.Tag.EndsWith("CreateDate", StringComparison.OrdinalIgnoreCase) || e.Tag.EndsWith("ModifyDate", StringComparison.OrdinalIgnoreCase));
-        return new RemovalTarget(e.Identity, timestamp ? RemovalExpectation.ReadableBlank : RemovalExpectation.Absent);
+        return new RemovalTarget(e.Identity, timestamp ? RemovalExpectation.AbsentOrCanonicalZero : RemovalExpectation.Absent);
       })
       .Distinct().OrderBy(t => t.Identity.Group, StringComparer.Ordinal).ThenBy(t => t.Identity.Tag, StringComparer.Ordinal).ToArray();
     var makerNotes = entries.Where(e => e.IsMakerNote && DropsOrWipes(e)).Select(e => e.Identity).ToHashSet();

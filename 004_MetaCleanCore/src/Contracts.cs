@@ -11,8 +11,8 @@ public interface IProcessRunner
         IReadOnlyList<string> arguments,
         TimeSpan timeout,
         CancellationToken ct,
-        IReadOnlyDictionary<string, string>? environment = null,
-        byte[]? standardInput = null);
+        IReadOnlyDictionary<string, string?>? environment = null,
+        byte[]? input = null);
 }
 
 public interface IUpdateTransport

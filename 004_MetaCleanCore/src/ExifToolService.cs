@@ -168,7 +168,7 @@ public sealed class ExifToolService
                 // MakerNotes tags are Creator unless they are Apple HDR values, which count as
                 // Device.
                 var category = family0 == "MakerNotes"
-                    ? (AppleHdrValues.IsHdrValue(group, tag) ? MetadataCategory.Device : MetadataCategory.Creator)
+                    ? (AppleHdrValues.IsHdrValue(group, tag) ? MetadataCategory.Device : MetadataCategory.MakerNote)
                     : MetadataClassifier.Classify(group, tag, display);
                 list.Add(new MetadataEntry(group, tag, element, category, family0));
             }

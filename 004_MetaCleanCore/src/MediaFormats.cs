@@ -69,7 +69,7 @@ public static class MediaFormats
         .Select(extension => "*" + extension));
 
     /// <summary>Whether the detected file type agrees with the type its extension says.</summary>
-    public static bool DetectedTypeMatches(string detected, string extension)
+    public static bool DetectedTypeMatches(string? detected, string extension)
     {
         // A null detected type becomes empty and so matches no extension.
         var type = (detected ?? "").ToUpperInvariant();

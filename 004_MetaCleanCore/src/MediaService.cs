@@ -147,12 +147,12 @@ public sealed class MediaService : IMediaService
                 await exif.ApplyAsync(restoreCodecHandlers, work, ct);
                 var selected = plan.Targets.Select(t => t.Identity).ToHashSet();
                 // Tags the remux dropped are copied back from the untouched source, except
-                // selected targets and the privacy, colour, orientation and maker-note categories,
+                // selected targets and the technical, colour, orientation and maker-note categories,
                 // which are handled by their own steps and checks. Ordinal sorting keeps the
                 // argument list deterministic.
                 var restore = before.Metadata
                     .Where(e => !selected.Contains(new(e.Group, e.Tag))
-                        && e.Category is not (MetadataCategory.Privacy or MetadataCategory.ColorProfile or MetadataCategory.Orientation
+                        && e.Category is not (MetadataCategory.Technical or MetadataCategory.ColorProfile or MetadataCategory.Orientation
                             or MetadataCategory.MakerNote))
                     .Select(e => $"-{e.Group}:{e.Tag}").Distinct(StringComparer.Ordinal).OrderBy(tag => tag, StringComparer.Ordinal).ToArray();
                 if (restore.Length > 0) await exif.ApplyAsync(["-tagsFromFile", path, ..restore], work, ct);
@@ -383,7 +383,7 @@ public sealed class MediaService : IMediaService
         // Thumbnail length and offset, strip and tile offsets, and the XMP toolkit tag when XMP is
         // targeted are ignored, because rewriting the file may legitimately move or restamp them.
         bool unselected(MetadataEntry e) => !ids.Contains(e.Identity) && !(thumbnailGroups.Contains(e.Group) && e.Tag is "ThumbnailLength" or "ThumbnailOffset")
-            && e.Category is not (MetadataCategory.Privacy or MetadataCategory.ColorProfile or MetadataCategory.Orientation or MetadataCategory.MakerNote)
+            && e.Category is not (MetadataCategory.Technical or MetadataCategory.ColorProfile or MetadataCategory.Orientation or MetadataCategory.MakerNote)
             && !e.Tag.Equals("StripOffsets", StringComparison.OrdinalIgnoreCase) && !e.Tag.Equals("TileOffsets", StringComparison.OrdinalIgnoreCase)
             && !(targetsXmp && e.Group.Equals("XMP-x", StringComparison.OrdinalIgnoreCase) && e.Tag.Equals("XMPToolkit", StringComparison.OrdinalIgnoreCase));
         var unselectedMatch = Match(before.Metadata.Where(unselected), after.Metadata.Where(unselected));

@@ -97,4 +97,5 @@ public sealed record CredentialReport(
     IReadOnlyList<string>? DigitalSourceTypes = null,
     IReadOnlyList<string>? ValidationMessages = null,
     IReadOnlyList<string>? TrustMessages = null,
-    string? RawJson = null);
+    string? RawJson = null,
+    IReadOnlyList<string>? DiagnosticMessages = null);

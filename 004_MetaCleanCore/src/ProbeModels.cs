@@ -48,7 +48,7 @@ public sealed record InspectionReport(
     [property: JsonPropertyName("sourcePath")] string SourcePath,
     [property: JsonPropertyName("metadata")] IReadOnlyList<MetadataEntry> Metadata,
     [property: JsonPropertyName("credentials")] CredentialReport Credentials,
-    [property: JsonPropertyName("properties")] MediaProperties Properties,
+    [property: JsonPropertyName("properties")] MediaProperties? Properties,
     [property: JsonPropertyName("warnings")] IReadOnlyList<string> Warnings);
 
 public sealed record VerificationCheck(

@@ -12,7 +12,12 @@ public enum MetadataCategory
     Custom,
     Technical,
     ColorProfile,
-    Orientation
+    Orientation,
+    MakerNote,
+    Grouping,
+    RawMakerNote,
+    Packet,
+    RdfBaggage
 }
 
 public enum WatchDetectionGroup
