@@ -21,4 +21,7 @@ public partial class MainWindow : Window
 
         High
     }
+
+    /// <summary>One kind of exposing detail a file carries: its label, how many were found and how serious it is.</summary>
+    private sealed record Exposure(string Label, int Count, RiskLevel Level);
 }

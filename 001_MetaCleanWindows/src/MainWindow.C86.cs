@@ -334,6 +334,12 @@ public partial class MainWindow
 
     void ShowSettings()
     {
+        // Already open (a choice inside it asked for a redraw): refresh it rather than stack a second one.
+        if (_settingsDialog is not null)
+        {
+            _settingsDialog.Content = SettingsContent();
+            return;
+        }
         var dialog = new Window
         {
             Owner = this,
@@ -353,5 +359,220 @@ public partial class MainWindow
         _settingsDialog = null;
         // the update card's widgets are discarded with the dialog — don't keep dead references.
         _updateActions = null; _updateLastChecked = null;
+    }
+
+    // MARK: Settings pieces
+
+    void DismissSettings() => _settingsDialog?.Close();
+
+    /// <summary>The save-location choice: a Clean folder beside each original, or one folder chosen once.</summary>
+    FrameworkElement SaveLocationOptions(Action refresh)
+    {
+        var preferences = SaveLocationPreferences.Current;
+        var destination = preferences.Destination;
+        var choice = new SaveLocationChoice { Preferences = preferences, Refresh = refresh, Host = this };
+        var stack = Stack(0);
+        stack.Children.Add(SectionHeader("Where copies are saved",
+            "Originals are never changed. Every copy is checked after it is saved."));
+        var beside = new RadioButton
+        {
+            Content = "In a “Clean” folder beside each original",
+            IsChecked = !destination.IsCustom,
+            FontSize = 14,
+            Margin = new Thickness(0, 14, 0, 0)
+        };
+        beside.Click += choice.BesideOriginal_Click;
+        stack.Children.Add(beside);
+        var custom = new RadioButton
+        {
+            Content = destination.Folder is { } folder ? "In " + folder : "In a folder I choose",
+            IsChecked = destination.IsCustom,
+            FontSize = 14,
+            Margin = new Thickness(0, 8, 0, 0)
+        };
+        custom.Click += choice.SourceFolder_Click;
+        stack.Children.Add(custom);
+        var pick = Button(destination.Folder is null ? "Choose Folder…" : "Choose Another Folder…", choice.ChooseFolder);
+        pick.HorizontalAlignment = HorizontalAlignment.Left;
+        pick.Margin = new Thickness(26, 10, 0, 0);
+        stack.Children.Add(pick);
+        if (destination.IsCustom && destination.Folder is null)
+        {
+            var missing = Callout(Tone.Warning, "Choose a folder", "Copies can’t be saved until a folder is chosen.");
+            missing.Margin = new Thickness(0, 12, 0, 0);
+            stack.Children.Add(missing);
+        }
+        return stack;
+    }
+
+    /// <summary>One line under a save button: where the copy will go, with a way to change it.</summary>
+    FrameworkElement SaveLocationHint()
+    {
+        var destination = SaveLocationPreferences.Current.Destination;
+        var row = new WrapPanel { Margin = new Thickness(0, 4, 0, 0) };
+        var text = Text(destination.IsCustom
+                ? "Copies are saved to " + SaveLocationPreferences.Current.Summary + ".  "
+                : "Copies are saved in a “Clean” folder beside each original.  ",
+            12, null, Theme.InkTertiary);
+        text.VerticalAlignment = VerticalAlignment.Center;
+        row.Children.Add(text);
+        row.Children.Add(InlineLink("Change…", ShowSaveLocationDialog));
+        return row;
+    }
+
+    void ShowSaveLocationDialog()
+    {
+        var dialog = new Window
+        {
+            Owner = this,
+            Title = "Where copies are saved",
+            Width = 620,
+            Height = 460,
+            MinWidth = 420,
+            MinHeight = 340,
+            WindowStartupLocation = WindowStartupLocation.CenterOwner,
+            Background = Theme.Canvas
+        };
+        new SaveLocationPage { Host = this, Dialog = dialog }.Render();
+        FitDialogToScreen(dialog);
+        _saveLocationDialog = dialog;
+        dialog.ShowDialog();
+        _saveLocationDialog = null;
+        // Every hint names the place, so the page is redrawn with the new one.
+        Render();
+    }
+
+    void ApplyHdrForm(CheckBox box)
+    {
+        try
+        {
+            HdrPreferences.Current.Set(box.IsChecked == true);
+        }
+        catch (Exception error) when (error is System.IO.IOException or UnauthorizedAccessException)
+        {
+            MessageBox.Show(_settingsDialog ?? this, "Could not save this setting: " + error.Message, "MetaShredder", MessageBoxButton.OK, MessageBoxImage.Warning);
+        }
+        // The note under the box describes the setting in force, so Settings is redrawn after the event.
+        Dispatcher.BeginInvoke(() => { if (_settingsDialog is not null) _settingsDialog.Content = SettingsContent(); });
+    }
+
+    void ApplyShellMenu(CheckBox box)
+    {
+        try
+        {
+            ExplorerMenu.IsEnabled = box.IsChecked == true;
+        }
+        catch (Exception error) when (error is System.IO.IOException or UnauthorizedAccessException or System.Security.SecurityException)
+        {
+            MessageBox.Show(_settingsDialog ?? this, "Could not change the right-click menu: " + error.Message, "MetaShredder", MessageBoxButton.OK, MessageBoxImage.Warning);
+        }
+        Dispatcher.BeginInvoke(() => { if (_settingsDialog is not null) _settingsDialog.Content = SettingsContent(); });
+    }
+
+    // MARK: Updates
+
+    /// <summary>A packaged copy is updated by its package; only the other copies look for updates.</summary>
+    bool UpdatesAvailable => !AppInstall.IsPackaged;
+
+    UpdateOffer? _updateOffer;
+    string? _updateError;
+
+    FrameworkElement UpdatesCard()
+    {
+        var preferences = UpdatePreferences.Current;
+        var stack = Stack(0);
+        stack.Children.Add(SectionHeader("Updates", $"This is version {AppInstall.Version}."));
+        var automatic = new CheckBox
+        {
+            Content = "Look for updates automatically",
+            IsChecked = preferences.Settings.AutomaticChecks,
+            FontSize = 14,
+            Margin = new Thickness(0, 14, 0, 0)
+        };
+        automatic.Click += (_, _) => SaveUpdatePreferences(preferences.Settings with { AutomaticChecks = automatic.IsChecked == true });
+        stack.Children.Add(automatic);
+        _updateLastChecked = Text("", 13, null, Theme.InkSecondary, true);
+        _updateLastChecked.Margin = new Thickness(0, 10, 0, 0);
+        stack.Children.Add(_updateLastChecked);
+        _updateActions = new WrapPanel { Margin = new Thickness(0, 12, 0, 0) };
+        stack.Children.Add(_updateActions);
+        ShowUpdateState();
+        return stack;
+    }
+
+    /// <summary>Fills the update card's line and actions from the last answer, if the card is open.</summary>
+    void ShowUpdateState()
+    {
+        if (_updateLastChecked is null || _updateActions is null) return;
+        var settings = UpdatePreferences.Current.Settings;
+        var offer = _updateOffer is { } found && found.Version != settings.SkippedVersion ? found : null;
+        _updateLastChecked.Text = _updateError is not null ? "Couldn’t check for updates: " + _updateError
+            : offer is not null ? $"Version {offer.Version} is available."
+            : settings.LastChecked is { } checkedAt ? "Up to date. Last checked " + checkedAt.LocalDateTime.ToString("g") + "."
+            : "Not checked yet.";
+        _updateActions.Children.Clear();
+        if (offer is not null)
+        {
+            var download = Button("Download Update", () => OpenUpdate(offer), true, true);
+            download.Margin = new Thickness(0, 0, 10, 0);
+            _updateActions.Children.Add(download);
+            var skip = Button("Skip This Version", () =>
+            {
+                SaveUpdatePreferences(UpdatePreferences.Current.Settings with { SkippedVersion = offer.Version });
+                ShowUpdateState();
+            });
+            skip.Margin = new Thickness(0, 0, 10, 0);
+            _updateActions.Children.Add(skip);
+        }
+        _updateActions.Children.Add(Button("Check Now", () => CheckForUpdatesAsync(), true));
+    }
+
+    void SaveUpdatePreferences(UpdateSettings settings)
+    {
+        try { UpdatePreferences.Current.Set(settings); }
+        catch (Exception error) when (error is System.IO.IOException or UnauthorizedAccessException)
+        {
+            _updateError = "Could not save the update settings: " + error.Message;
+        }
+    }
+
+    /// <summary>The automatic check: at most once a day, and only when the user has left it on.</summary>
+    async Task CheckForUpdatesAutomaticallyAsync()
+    {
+        var settings = UpdatePreferences.Current.Settings;
+        if (!UpdatesAvailable || !settings.AutomaticChecks) return;
+        if (settings.LastChecked is { } last && DateTimeOffset.UtcNow - last < TimeSpan.FromDays(1)) return;
+        await CheckForUpdatesAsync();
+    }
+
+    /// <summary>Asks the licensing service whether a newer version exists and shows the answer.</summary>
+    async Task CheckForUpdatesAsync()
+    {
+        _updateError = null;
+        try
+        {
+            _updateOffer = await UpdateCheck.FetchAsync(new HttpUpdateTransport(), LicenseConfiguration.Load().BaseUrl,
+                AppInstall.Version, CancellationToken.None);
+            SaveUpdatePreferences(UpdatePreferences.Current.Settings with { LastChecked = DateTimeOffset.UtcNow });
+        }
+        catch (Exception error) when (error is not OutOfMemoryException)
+        {
+            _updateError = error.Message;
+        }
+        ShowUpdateState();
+        if (!_closing && Active) Render();
+    }
+
+    void OpenUpdate(UpdateOffer offer)
+    {
+        try
+        {
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(offer.Url.AbsoluteUri) { UseShellExecute = true });
+        }
+        catch (Exception error)
+        {
+            MessageBox.Show(_settingsDialog ?? this, "Couldn’t open your browser. Download the update from " + offer.Url + "\n\n" + error.Message,
+                "MetaShredder", MessageBoxButton.OK, MessageBoxImage.Information);
+        }
     }
 }

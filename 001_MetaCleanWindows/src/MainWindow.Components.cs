@@ -621,6 +621,11 @@ public partial class MainWindow
             bool wasEnabled = button.IsEnabled;
             button.IsEnabled = false;
             try { await action(); }
+            // The click handler has no caller to report to, so a failure is shown rather than lost.
+            catch (Exception error) when (error is not OperationCanceledException)
+            {
+                MessageBox.Show(error.Message, "MetaShredder", MessageBoxButton.OK, MessageBoxImage.Warning);
+            }
             finally { button.IsEnabled = wasEnabled; }
         }, enabled, primary);
         return button;

@@ -64,17 +64,69 @@ public partial class MainWindow
         var previousColumns=0;ArrangeDocumentRemovedDetails();
         // Loaded calls Render again once real sizes exist, so the layout from the unmeasured first
         // pass is replaced.
-        arrangement.Loaded+=(_,_)=>{SettleDocumentRemovedDetails();Render();};
+        arrangement.Loaded+=(_,_)=>{if(SettleDocumentRemovedDetails())Render();};
         arrangement.SizeChanged+=(_,_)=>ArrangeDocumentRemovedDetails();
         panel.Children.Add(arrangement);
         return panel;
+
+        // One column when narrow, two side by side from 640 wide. Before the first measure the
+        // window's last settled count is used, so a redraw starts in the layout it ends in.
+        int Columns()=>arrangement.ActualWidth>0?(arrangement.ActualWidth>=640?2:1):_documentRemovedColumns;
+        void ArrangeDocumentRemovedDetails()
+        {
+            var columns=Math.Min(Columns(),Math.Max(1,groups.Count));
+            if(columns==previousColumns)return;
+            previousColumns=columns;
+            arrangement.ColumnDefinitions.Clear();arrangement.RowDefinitions.Clear();
+            for(var c=0;c<columns;c++)arrangement.ColumnDefinitions.Add(new ColumnDefinition{Width=new GridLength(1,GridUnitType.Star)});
+            for(var r=0;r<(groups.Count+columns-1)/columns;r++)arrangement.RowDefinitions.Add(new RowDefinition{Height=GridLength.Auto});
+            for(var i=0;i<groups.Count;i++)
+            {
+                Grid.SetRow(groups[i],i/columns);Grid.SetColumn(groups[i],i%columns);
+                groups[i].Margin=new Thickness(i%columns==0?0:6,i<columns?0:12,i%columns==columns-1?0:6,0);
+            }
+        }
+        // Reports whether the measured layout differs from the remembered one; only then is a
+        // redraw worth it, and the next one already starts right.
+        bool SettleDocumentRemovedDetails()
+        {
+            var measured=arrangement.ActualWidth>0?(arrangement.ActualWidth>=640?2:1):_documentRemovedColumns;
+            ArrangeDocumentRemovedDetails();
+            if(measured==_documentRemovedColumns)return false;
+            _documentRemovedColumns=measured;
+            return true;
+        }
     }
+
+    /// <summary>The column count the removed-details layout last settled on.</summary>
+    private int _documentRemovedColumns=1;
 
     private FrameworkElement DocumentSelectionPanel(DocumentInspection report,DocumentSelection selection,Action refresh,
         bool enabled,bool defaults=false)
     {
         var panel=Stack(9,HorizontalAlignment.Stretch);panel.Margin=new Thickness(4,0,4,0);
         var disclosures=new List<Expander>();
+        // One check box per detail. Each is registered as the anchor of its detail, and the first
+        // of a group as the group's, so revealing an exposure can scroll to it.
+        void DocumentFieldChoices(StackPanel target,IEnumerable<DocumentField> fields,string? photoName=null)
+        {
+            foreach(var field in fields)
+            {
+                var label=HumanizeDocumentLabel(photoName is not null&&field.Label.StartsWith(photoName,StringComparison.Ordinal)
+                    ?field.Label[photoName.Length..].TrimStart(' ','·'):field.Label);
+                var box=new CheckBox{IsChecked=selection.Contains(report,field),IsEnabled=enabled&&field.Editable,
+                    Margin=new Thickness(0,2,0,2),VerticalContentAlignment=VerticalAlignment.Top,
+                    Content=new TextBlock{FontFamily=Theme.TextFont,FontSize=13,TextWrapping=TextWrapping.Wrap,Inlines={
+                        new Run(label){FontWeight=FontWeights.SemiBold,Foreground=Theme.Ink},
+                        new Run(string.IsNullOrEmpty(field.Value)?"":"  ·  "+field.Value){Foreground=Theme.InkSecondary}}}};
+                System.Windows.Automation.AutomationProperties.SetName(box,label);
+                box.Click+=(_,_)=>{selection.Toggle(report,field.Id,box.IsChecked==true);refresh();};
+                var anchor=report.SourceSha256+":"+DocumentFieldGroup(field);
+                _documentFieldAnchors[anchor+":"+field.Label]=box;
+                _documentFieldAnchors[anchor+":"+DocumentFieldGroup(field)]=box;
+                target.Children.Add(box);
+            }
+        }
         var controls=Stack(9,HorizontalAlignment.Stretch);
         var row=new WrapPanel();
         var label=Text("Choose what to remove",14,FontWeights.Medium,null,false);label.VerticalAlignment=VerticalAlignment.Center;label.Margin=new Thickness(0,0,12,0);row.Children.Add(label);

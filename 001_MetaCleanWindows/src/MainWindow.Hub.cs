@@ -59,6 +59,7 @@ public partial class MainWindow : Window
     private int _batchPage;
     private double _batchOffset;
     private ScrollViewer? _batchScroll;
+    private BatchPhase _batchLastPhase;
     private bool _openedFromBatch;
     private readonly Dictionary<string, bool> _expanded = [];
 
@@ -161,7 +162,10 @@ public partial class MainWindow : Window
         {
             if (_closing) return;
             // A run that ends with every file verified earns the success banner once.
-            if (_batch.Phase == BatchPhase.Complete && _batch.Files.All(f => f.State != BatchFileState.Failed)) _batchSuccessAnimate = true;
+            var phase = _batch.Phase;
+            if (_batchLastPhase == BatchPhase.Cleaning && phase == BatchPhase.Complete
+                && _batch.Files.All(f => f.State != BatchFileState.Failed)) _batchSuccessAnimate = true;
+            _batchLastPhase = phase;
             if (_batchVisible) Render();
         });
         _watch.Changed += () => Dispatcher.BeginInvoke(WatchChanged);
@@ -232,9 +236,10 @@ public partial class MainWindow : Window
     /// </summary>
     private async Task LicenseCallAsync(Func<CancellationToken, Task<LicenseState>> call)
     {
+        var wasActive = Active;
         _licenseWorking = true;
         _licenseError = null;
-        LicenseChanged();
+        LicenseChanged(!wasActive);
         try
         {
             _licenseState = await call(CancellationToken.None);
@@ -249,14 +254,15 @@ public partial class MainWindow : Window
         {
             _licenseWorking = false;
         }
-        LicenseChanged();
+        // An open page is rebuilt only when the gate opens or closes, so a routine renewal leaves it alone.
+        LicenseChanged(!Active || !wasActive);
     }
 
     /// <summary>Redraws whatever shows the licence: the window, the licence dialog and Settings.</summary>
-    private void LicenseChanged()
+    private void LicenseChanged(bool redraw)
     {
         if (_closing) return;
-        Render();
+        if (redraw) Render();
         if (_activationDialog is not null) _activationDialog.Content = Activation(true, _activationKey?.Password ?? "");
         // An open watch prompt cannot be acted on without a licence.
         if (!Active && _licenseState is not null) _watchPrompt?.Close();
@@ -340,7 +346,8 @@ public partial class MainWindow : Window
             bar.Children.Add(item);
         }
 
-        var settings = NavItem("Settings", "gear", false, ShowSettings);
+        var settings = NavItem("Settings", "gear", false, ShowSettings,
+            _updateOffer is { } offer && offer.Version != UpdatePreferences.Current.Settings.SkippedVersion ? "New" : null);
         settings.Margin = new Thickness(10, 2, 10, 18);
         DockPanel.SetDock(settings, Dock.Bottom);
         bar.Children.Add(settings);

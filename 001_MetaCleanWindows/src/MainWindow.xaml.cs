@@ -225,7 +225,8 @@ public partial class MainWindow : Window
         return holder;
     }
 
-    static Border PrivacyWarning(RiskLevel level, string title, string detail, IEnumerable<Exposure>? exposures = null, UIElement? trailing = null, string? chosen = null, Action<Exposure>? choose = null)
+    static Border PrivacyWarning(RiskLevel level, string title, string detail, IEnumerable<Exposure>? exposures = null, UIElement? trailing = null, string? chosen = null, Action<Exposure>? choose = null,
+        Action<Exposure>? onRequestRemoval = null, string? failedCopyPath = null)
     {
         // Anything under High is styled as a medium warning, Low and None included.
         var tone = level >= RiskLevel.High ? Tone.Danger : Tone.Warning;
@@ -250,11 +251,15 @@ public partial class MainWindow : Window
         copy.Children.Add(label);
         copy.Children.Add(Text(title, 19, FontWeights.Bold, Theme.Ink, true));
         copy.Children.Add(Text(detail, 13, null, Theme.InkSecondary, true));
+        // A copy without one exposure that could not be saved is named, so the reader knows nothing was written there.
+        if (failedCopyPath is not null)
+            copy.Children.Add(Text("The copy without it could not be saved: " + failedCopyPath, 13, FontWeights.SemiBold, ink, true));
         // The exposures are materialised once so the emptiness check and the chips read the same
         // sequence; a null or empty input adds no chip row.
         if ((exposures?.ToArray() ?? []) is { Length: > 0 } found)
         {
-            var exposureRows = ExposureChips(found, chosen, choose);
+            // A chip either reveals its details or asks for a copy without them.
+            var exposureRows = ExposureChips(found, chosen, choose ?? onRequestRemoval);
             exposureRows.Margin = new Thickness(0, 8, 0, 0);
             copy.Children.Add(exposureRows);
         }

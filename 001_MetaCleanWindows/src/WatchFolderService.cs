@@ -421,7 +421,7 @@ public sealed partial class WatchFolderService : IAsyncDisposable
         catch (JsonException) { _state = new(); }
         // Only an enabled watch starts paused (and resumes below); a disabled one must not stay
         // paused once its first folder turns it on.
-        _state.Paused = true;
+        _state.Paused = _state.Enabled;
         _state.CapacityReached = false;
         bool formatBaselines = StampNewFormats();
         if (formatBaselines) await SaveAsync(ct);
