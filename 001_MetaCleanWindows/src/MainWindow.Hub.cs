@@ -264,8 +264,12 @@ public partial class MainWindow : Window
         if (_closing) return;
         if (redraw) Render();
         if (_activationDialog is not null) _activationDialog.Content = Activation(true, _activationKey?.Password ?? "");
-        // An open watch prompt cannot be acted on without a licence.
-        if (!Active && _licenseState is not null) _watchPrompt?.Close();
+        // An open prompt cannot be acted on without a licence.
+        if (!Active && _licenseState is not null)
+        {
+            _watchPrompt?.Close();
+            _documentPrompt?.Close();
+        }
     }
 
     // MARK: Page switch
@@ -348,7 +352,13 @@ public partial class MainWindow : Window
 
         var settings = NavItem("Settings", "gear", false, ShowSettings,
             _updateOffer is { } offer && offer.Version != UpdatePreferences.Current.Settings.SkippedVersion ? "New" : null);
-        settings.Margin = new Thickness(10, 2, 10, 18);
+        // Closing the window only minimizes it, so quitting has its own place.
+        var quit = Link("Quit MetaShredder", QuitApplication);
+        quit.HorizontalAlignment = HorizontalAlignment.Left;
+        quit.Margin = new Thickness(22, 4, 10, 16);
+        quit.Foreground = Theme.InkTertiary;
+        DockPanel.SetDock(quit, Dock.Bottom);
+        bar.Children.Add(quit);
         DockPanel.SetDock(settings, Dock.Bottom);
         bar.Children.Add(settings);
         var license = NavItem(_licenseState?.IsTrial == true ? "Trial · Buy license" : "License", "key", false, ShowActivationDialog);
@@ -563,16 +573,27 @@ public partial class MainWindow : Window
                 state.Combo.SelectionChanged += state.OnPresetChanged;
                 row.Children.Add(state.Combo);
                 clean.Children.Add(row);
-                var plan = session.Options.HasSelections
-                    ? CleaningPlanner.Plan(session.SourcePath!, session.Options, report.Metadata).Targets.Count
-                    : 0;
-                clean.Children.Add(Text(plan == 0 && !session.Options.RemoveCredentials
+                // A plan that cannot be built is shown as the reason, as the batch does for its files.
+                int plan;
+                string planText;
+                try
+                {
+                    plan = session.Options.HasSelections
+                        ? CleaningPlanner.Plan(session.SourcePath!, session.Options, report.Metadata).Targets.Count
+                        : 0;
+                    planText = plan == 0 && !session.Options.RemoveCredentials
                         ? "Nothing at this level to remove. Choose a stronger level to clean more."
-                        : $"{DocumentCount(plan, "detail", "details")} will be removed in a new copy; the picture itself is never changed.",
-                    13, null, Theme.InkSecondary, true));
+                        : $"{DocumentCount(plan, "detail", "details")} will be removed in a new copy; the picture itself is never changed.";
+                }
+                catch (Exception error)
+                {
+                    plan = -1;
+                    planText = "This file can’t be cleaned: " + error.Message;
+                }
+                clean.Children.Add(Text(planText, 13, null, plan < 0 ? Theme.Warning : Theme.InkSecondary, true));
                 if (report.Credentials.Status is CredentialStatus.Unknown or CredentialStatus.InspectionFailed)
                     state.AddWarning("Content Credentials could not be checked, so they can’t be removed from this file.");
-                var go = Button("Save Clean Copy", state.CleanAsync, Active && !session.Busy && (plan > 0 || session.Options.RemoveCredentials), true);
+                var go = Button("Save Clean Copy", state.CleanAsync, Active && !session.Busy && (plan > 0 || plan == 0 && session.Options.RemoveCredentials), true);
                 go.MinHeight = 44; go.Padding = new Thickness(22, 10, 22, 10);
                 var actions = ActionRow(go);
                 actions.Margin = new Thickness(0, 6, 0, 0);

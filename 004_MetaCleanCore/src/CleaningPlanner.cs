@@ -154,10 +154,10 @@ public static class CleaningPlanner
     if (e.Category is MetadataCategory.Grouping or MetadataCategory.RawMakerNote or MetadataCategory.Packet or MetadataCategory.RdfBaggage) return false;
     if (Structural.Contains(e.Tag)) return false;
     var g = e.Group;
-    // QuickTime and track header facts (brands, durations, offsets, matrices, colour boxes) are
-    // container structure that ExifTool cannot delete.
-    if ((g.Equals("QuickTime", StringComparison.OrdinalIgnoreCase) || g.StartsWith("Track", StringComparison.OrdinalIgnoreCase))
-      && e.Category is MetadataCategory.Technical or MetadataCategory.Orientation or MetadataCategory.ColorProfile) return false;
+    // Orientation is always kept (Verify checks it is preserved). QuickTime and track header facts
+    // (brands, durations, offsets, colour boxes) are container structure that ExifTool cannot delete.
+    if (e.Category == MetadataCategory.Orientation || (g.Equals("QuickTime", StringComparison.OrdinalIgnoreCase)
+      || g.StartsWith("Track", StringComparison.OrdinalIgnoreCase)) && e.Category is MetadataCategory.Technical or MetadataCategory.ColorProfile) return false;
     // File, System, JFIF, Composite and SOF groups describe the container or are derived values,
     // so they are never targets.
     return !g.Equals("File", StringComparison.OrdinalIgnoreCase) && !g.Equals("System", StringComparison.OrdinalIgnoreCase)

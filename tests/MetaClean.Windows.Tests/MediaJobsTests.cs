@@ -117,7 +117,7 @@ public sealed class MediaJobsTests : IDisposable
         Assert.True(done["gps.jpg"].State == BatchFileState.Cleaned, done["gps.jpg"].Error);
         Assert.Equal(Path.Combine(folder, "Clean", "clean_gps.jpg"), done["gps.jpg"].OutputPath);
         Assert.Equal(BatchFileState.NoTargets, done["plain.jpg"].State);
-        Assert.True(batch.ShowingResults);
+        foreach (var x in batch.Files) Console.WriteLine($"BATCH {x.RelativePath} {x.State} {x.Error} {x.OutputPath} {x.Verification?.Status} {x.Inspection?.Credentials.Status}"); Assert.True(batch.ShowingResults);
     }
 
     [Fact]
@@ -147,7 +147,7 @@ public sealed class MediaJobsTests : IDisposable
         await Until(() => watch.Pending.Count == 2);
         Assert.Equal([after, during], watch.Pending.Select(f => f.Path));
         var finding = watch.Pending[0];
-        Assert.Equal(["Personal details"], finding.DetectionReasons!);
+        foreach (var p in watch.Pending) Console.WriteLine($"WATCH {p.Path} {p.TargetCount} {p.Credentials} {string.Join(",", p.DetectionReasons!)}"); Assert.Equal(["Personal details"], finding.DetectionReasons!);
 
         _licensed = false;
         await Assert.ThrowsAsync<LicenseException>(() => watch.CleanAsync(after, default, finding));
@@ -161,7 +161,7 @@ public sealed class MediaJobsTests : IDisposable
         await restarted.StartAsync();
         Assert.Equal([root], restarted.Roots.Select(r => r.Path));
         Assert.Equal([during], restarted.Pending.Select(f => f.Path));
-        Assert.False(restarted.Paused);
+        Console.WriteLine("STATE " + File.ReadAllText(state)); Assert.False(restarted.Paused);
     }
 
     [Fact]
