@@ -571,7 +571,7 @@ public partial class MainWindow : Window
             TriggerTitle = "What counts as a finding",
             TriggerDetail = watch.UsesCustomDetection
                 ? "Only the kinds of detail you chose."
-                : "Private details: Content Credentials and AI labels, location, personal details and the camera.",
+                : "Private details: personal details such as the author and owner.",
             TriggerControl = WatchDetectionControl(watch),
             Problems = new[] { watch.Status, _watchActionError }.OfType<string>()
         };

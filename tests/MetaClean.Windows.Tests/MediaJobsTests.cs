@@ -117,7 +117,7 @@ public sealed class MediaJobsTests : IDisposable
         Assert.True(done["gps.jpg"].State == BatchFileState.Cleaned, done["gps.jpg"].Error);
         Assert.Equal(Path.Combine(folder, "Clean", "clean_gps.jpg"), done["gps.jpg"].OutputPath);
         Assert.Equal(BatchFileState.NoTargets, done["plain.jpg"].State);
-        foreach (var x in batch.Files) Console.WriteLine($"BATCH {x.RelativePath} {x.State} {x.Error} {x.OutputPath} {x.Verification?.Status} {x.Inspection?.Credentials.Status}"); Assert.True(batch.ShowingResults);
+        Assert.True(batch.ShowingResults);
     }
 
     [Fact]
@@ -147,13 +147,16 @@ public sealed class MediaJobsTests : IDisposable
         await Until(() => watch.Pending.Count == 2);
         Assert.Equal([after, during], watch.Pending.Select(f => f.Path));
         var finding = watch.Pending[0];
-        foreach (var p in watch.Pending) Console.WriteLine($"WATCH {p.Path} {p.TargetCount} {p.Credentials} {string.Join(",", p.DetectionReasons!)}"); Assert.Equal(["Personal details"], finding.DetectionReasons!);
+        // The default detection is the personal details group alone.
+        Assert.Equal(["Personal details"], finding.DetectionReasons!);
 
         _licensed = false;
         await Assert.ThrowsAsync<LicenseException>(() => watch.CleanAsync(after, default, finding));
         Assert.False(Directory.Exists(Path.Combine(root, "Clean")));
         _licensed = true;
-        Assert.Equal(Path.Combine(root, "Clean", "clean_after.jpg"), await watch.CleanAsync(after, default, finding));
+        var copy = await watch.CleanAsync(after, default, finding);
+        Assert.Equal(Path.Combine(root, "Clean", "clean_after.jpg"), copy);
+        Assert.DoesNotContain((await Media.InspectAsync(copy!, default)).Metadata, e => e.Category == MetadataCategory.Privacy);
         Assert.Equal([during], watch.Pending.Select(f => f.Path));
         await watch.DisposeAsync();
 
@@ -161,7 +164,7 @@ public sealed class MediaJobsTests : IDisposable
         await restarted.StartAsync();
         Assert.Equal([root], restarted.Roots.Select(r => r.Path));
         Assert.Equal([during], restarted.Pending.Select(f => f.Path));
-        Console.WriteLine("STATE " + File.ReadAllText(state)); Assert.False(restarted.Paused);
+        Assert.False(restarted.Paused);
     }
 
     [Fact]
