@@ -165,10 +165,10 @@ public sealed class ExifToolService
                 var family0 = parts.Length >= 2 ? parts[0] : null;
                 var element = property.Value.Clone();
                 var display = element.ValueKind == JsonValueKind.String ? element.GetString()! : element.GetRawText();
-                // MakerNotes tags are Creator unless they are Apple HDR values, which count as
-                // Device.
+                // MakerNotes tags are MakerNote unless they are Apple HDR values, which count as
+                // ColorProfile.
                 var category = family0 == "MakerNotes"
-                    ? (AppleHdrValues.IsHdrValue(group, tag) ? MetadataCategory.Device : MetadataCategory.MakerNote)
+                    ? (AppleHdrValues.IsHdrValue(group, tag) ? MetadataCategory.ColorProfile : MetadataCategory.MakerNote)
                     : MetadataClassifier.Classify(group, tag, display);
                 list.Add(new MetadataEntry(group, tag, element, category, family0));
             }

@@ -130,7 +130,7 @@ public sealed class MediaService : IMediaService
             if (plan.RequiresSoftwareRemux)
             {
                 var originalIdentities = before.Metadata.Select(e => e.Identity).ToHashSet();
-                var remuxed = Path.Combine(lease.Path, "remuxed" + Path.GetExtension(path));
+                var remuxed = Path.Combine(lease.Path, $"remuxed-{token:N}" + Path.GetExtension(path));
                 // The last argument reports whether any Track group carries colour-profile tags,
                 // computed from the pre-remux inspection.
                 await ffmpeg!.RemoveSoftwareMetadataAsync(work, remuxed, ct, before.Metadata.Any(e => e.Group.StartsWith("Track", StringComparison.OrdinalIgnoreCase) && e.Category == MetadataCategory.ColorProfile));
@@ -176,7 +176,7 @@ public sealed class MediaService : IMediaService
             // carried either way but never both.
             if (!writtenHdr.HasValue && maker is not null && AppleHdrValues.MinimalMakerNote(maker) is { } minimal)
             {
-                var values = Path.Combine(lease.Path, "hdr-values.tiff");
+                var values = Path.Combine(lease.Path, $"hdr-values-{token:N}.tiff");
                 await File.WriteAllBytesAsync(values, AppleHdrValues.CarrierTiff(minimal), ct);
                 // The carrier TIFF exists only to be a tag source; it is deleted even if the copy
                 // fails.

@@ -22,7 +22,7 @@ public sealed class Media : IDisposable
         {
             var png = path + ".png";
             Run("ffmpeg", "-v", "error", "-f", "lavfi", "-i", "testsrc=size=64x64", "-frames:v", "1", png);
-            Run("heif-enc", ext == ".avif" ? "-A" : "-q", ext == ".avif" ? "-q" : "50", "-o", path, png);
+            Run("heif-enc", [.. ext == ".avif" ? new[] { "-A" } : [], "-q", "50", "-o", path, png]);
             File.Delete(png);
         }
         else if (ext is ".mp4" or ".mov")
