@@ -11,9 +11,9 @@ namespace MetaClean.Windows;
 /// through the single-instance hand-off, so several selected files arrive as one open.
 ///
 /// <para>The entry lives under HKEY_CURRENT_USER\Software\Classes, so no administrator rights are
-/// needed. Whether it is wanted is kept under HKEY_CURRENT_USER\Software\MetaClean (on by default),
-/// so <c>/RegisterExplorerMenu</c> after an update rewrites it with the new program path only when
-/// the user still wants it.</para></summary>
+/// needed. Whether it is wanted is kept under HKEY_CURRENT_USER\Software\MetaClean (on by default
+/// for an installed copy), so <c>/RegisterExplorerMenu</c> after an update rewrites it with the new
+/// program path only when the user still wants it.</para></summary>
 public static class ExplorerMenu
 {
     const string Verb = "MetaClean.Clean";
@@ -39,12 +39,12 @@ public static class ExplorerMenu
     /// <summary>A packaged copy's menu comes with its package, so only other copies offer the switch.</summary>
     public static bool OffersSwitch => OperatingSystem.IsWindows() && !AppInstall.IsPackaged;
 
-    /// <summary>Whether the user wants the entry; changing it registers or removes it at once.</summary>
+    /// <summary>Whether the user wants the entry; changing it registers or removes it at once. Until
+    /// the user chooses, an installed copy has it (its installer registers it) and an unpacked one not.</summary>
     public static bool IsEnabled
     {
         get => !OperatingSystem.IsWindows()
-            || Registry.CurrentUser.OpenSubKey(SettingsKey)?.GetValue(SettingName) is not int wanted
-            || wanted != 0;
+            || (Registry.CurrentUser.OpenSubKey(SettingsKey)?.GetValue(SettingName) is int wanted ? wanted != 0 : IsInstalledCopy);
         set
         {
             if (!OperatingSystem.IsWindows()) return;

@@ -780,8 +780,7 @@ public partial class MainWindow : Window
         if (count == 1)
         {
             var single = new fm { Host = this, Finding = _watchPromptVisible[0] };
-            var details = Link(_watchExpansion.ExpandedPath is null ? "Show details" : "Hide details", () => { });
-            details.Click += single.Toggle_Click;
+            var details = Link(_watchExpansion.ExpandedPath is null ? "Show details" : "Hide details", () => single.Toggle_Click(this, new RoutedEventArgs()));
             actions =
             [
                 Button("Save clean copy", single.CleanAsync, CanDecideWatch && !_watchPromptWorking, true),

@@ -106,8 +106,8 @@ public partial class MainWindow
     {
         var panel=Stack(9,HorizontalAlignment.Stretch);panel.Margin=new Thickness(4,0,4,0);
         var disclosures=new List<Expander>();
-        // One check box per detail. Each is registered as the anchor of its detail, and the first
-        // of a group as the group's, so revealing an exposure can scroll to it.
+        // One check box per detail. Each is registered as the anchor of its detail and of its
+        // group, so revealing an exposure can scroll to it.
         void DocumentFieldChoices(StackPanel target,IEnumerable<DocumentField> fields,string? photoName=null)
         {
             foreach(var field in fields)

@@ -58,7 +58,6 @@ public partial class MainWindow : Window
     private bool _batchSuccessAnimate;
     private int _batchPage;
     private double _batchOffset;
-    private ScrollViewer? _batchScroll;
     private BatchPhase _batchLastPhase;
     private bool _openedFromBatch;
     private readonly Dictionary<string, bool> _expanded = [];
@@ -846,12 +845,16 @@ public partial class MainWindow : Window
             stack.Children.Add(pager);
         }
 
-        // A redraw while the batch runs keeps the reader's place in the list.
-        var offset = _batchScroll?.VerticalOffset ?? _batchOffset;
+        // A redraw while the batch runs keeps the reader's place in the list; a reset offset (a new
+        // folder, another page) starts at the top. The offset is followed only once it is restored,
+        // so the new scroller's first layout at the top does not overwrite it.
+        var offset = _batchOffset;
         var scroll = PageScroller(WorkspaceSurface(stack, 920), new Thickness(28));
-        scroll.ScrollChanged += (_, e) => _batchOffset = e.VerticalOffset;
-        Dispatcher.BeginInvoke(() => scroll.ScrollToVerticalOffset(offset), DispatcherPriority.Loaded);
-        _batchScroll = scroll;
+        Dispatcher.BeginInvoke(() =>
+        {
+            scroll.ScrollToVerticalOffset(offset);
+            scroll.ScrollChanged += (_, e) => _batchOffset = e.VerticalOffset;
+        }, DispatcherPriority.Loaded);
         return scroll;
     }
 

@@ -40,11 +40,12 @@ internal sealed class WatchReviewExpansion
     public bool Toggle(string path)
     {
         // Toggling the open path closes it; any other path replaces it, so at most one is
-        // expanded.
+        // expanded. Reports whether the expanded card changed.
+        var before = ExpandedPath;
         ExpandedPath = string.Equals(ExpandedPath, path, StringComparison.OrdinalIgnoreCase)
             ? null
             : path;
-        return true;
+        return !string.Equals(before, ExpandedPath, StringComparison.Ordinal);
     }
 
     /// <summary>Opens this path's card, whatever was open before.</summary>
