@@ -16,7 +16,7 @@ public class CleanTests
         => report.Metadata.Any(e => e.Category == category && !e.IsClearedTimestamp);
 
     [Theory]
-    [InlineData("jpg")] [InlineData("png")] [InlineData("webp")] [InlineData("tif")] [InlineData("avif")] [InlineData("mp4")] [InlineData("mov")]
+    [InlineData("jpg")] [InlineData("png")] [InlineData("heic")] [InlineData("heif")] [InlineData("webp")] [InlineData("tif")] [InlineData("avif")] [InlineData("mp4")] [InlineData("mov")]
     public async Task PrivacyAndAllCleanEveryFormatAndLeaveTheOriginal(string extension)
     {
         using var media = new Media();
@@ -114,6 +114,18 @@ public class CleanTests
         var refused = await Assert.ThrowsAsync<VerificationFailedException>(() => blind.CleanAsync(media.Path("label.jpg"), new() { RemoveLocation = true }, null, CancellationToken.None));
         Assert.Contains("Preserve unselected credentials: Credential state changed", refused.Message);
         Assert.Empty(Directory.GetDirectories(Path.Combine(media.Folder, "workspaces")));
+    }
+
+    [Fact]
+    public async Task KeepingCredentialsWhileRemovingLocationIsRefused()
+    {
+        using var media = new Media();
+        var signed = media.Path("signed.jpg");
+        Media.Run("node", Path.Combine(Root, "tests", "fixtures", "make-signed-jpeg.mjs"), signed);
+        var service = new MediaService(null, null, media.Workspaces);
+        // Removing GPS writes into bytes the manifest's hash binding covers, so only the kept credentials fail.
+        var refused = await Assert.ThrowsAsync<VerificationFailedException>(() => service.CleanAsync(signed, new() { RemoveLocation = true }, null, CancellationToken.None));
+        Assert.Equal("Preserve unselected credentials: Credential state changed", refused.Message);
     }
 
     [Fact]
