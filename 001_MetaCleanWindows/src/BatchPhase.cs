@@ -10,7 +10,5 @@ public enum BatchPhase
     Ready,
     Cleaning,
     Complete,
-    Canceled,
-    /// <summary>A scan or clean ended on an unexpected error; Error holds it.</summary>
-    Failed
+    Canceled
 }

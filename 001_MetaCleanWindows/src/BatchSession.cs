@@ -237,7 +237,6 @@ public sealed class BatchSession
         {
             if (generation == _generation) Phase = BatchPhase.Canceled;
         }
-        catch (Exception e) when (generation == _generation) { Phase = BatchPhase.Failed; Error = e.Message; throw; }
         finally
         {
             // The nested finally blocks make sure the token is disposed and CloseAsync is released
@@ -305,7 +304,6 @@ public sealed class BatchSession
         {
             if (generation == _generation) Phase = BatchPhase.Canceled;
         }
-        catch (Exception e) when (generation == _generation) { Phase = BatchPhase.Failed; Error = e.Message; throw; }
         finally
         {
             try { if (generation == _generation) { _operation = null; Signal(); } }
@@ -329,8 +327,8 @@ public sealed class BatchSession
     public async Task CleanAsync()
     {
         if (_closing) return;
-        // Cleaning may start only from Ready, Failed or Canceled.
-        if (Phase is not BatchPhase.Ready and not (BatchPhase.Failed or BatchPhase.Canceled))
+        // Cleaning may start only from Ready, Complete or Canceled.
+        if (Phase is not BatchPhase.Ready and not (BatchPhase.Complete or BatchPhase.Canceled))
             throw new InvalidOperationException("Finish or cancel the scan before cleaning.");
         try { await _requireActive(); } catch when (_closing) { return; }
         if (_closing) return;
@@ -439,7 +437,6 @@ public sealed class BatchSession
         {
             if (generation == _generation) Phase = BatchPhase.Canceled;
         }
-        catch (Exception e) when (generation == _generation) { Phase = BatchPhase.Failed; Error = e.Message; throw; }
         finally
         {
             try

@@ -45,20 +45,3 @@ public static class WatchDetection
         _ => "Other metadata"
     };
 }
-
-public static partial class WatchSignal
-{
-    /// <summary>
-    /// The Content Credentials and AI-label signals in a report: a C2PA manifest (or credential
-    /// metadata) and a recognised IPTC Digital Source Type. Empty when the file carries neither.
-    /// </summary>
-    public static IReadOnlyList<string> DetectionReasons(InspectionReport report)
-    {
-        var reasons = new List<string>();
-        if (report.Credentials.Status is CredentialStatus.Valid or CredentialStatus.Invalid or CredentialStatus.PresentUnvalidated
-            || report.Metadata.Any(e => e.Category == MetadataCategory.Credentials))
-            reasons.Add("Content Credentials");
-        if (report.Metadata.Any(IsRecognizedDigitalSourceType)) reasons.Add("AI label");
-        return reasons;
-    }
-}

@@ -1,7 +1,7 @@
 namespace MetaClean.Core;
 
 /// <summary>Signals in a file's metadata that a watched folder reports.</summary>
-public static partial class WatchSignal
+public static class WatchSignal
 {
     private static readonly HashSet<string> DigitalSourceTypes = new(StringComparer.OrdinalIgnoreCase)
     {
@@ -22,5 +22,19 @@ public static partial class WatchSignal
         const string vocabulary = "cv.iptc.org/newscodes/digitalsourcetype/";
         var at = value.IndexOf(vocabulary, StringComparison.OrdinalIgnoreCase);
         return DigitalSourceTypes.Contains(at >= 0 ? value[(at + vocabulary.Length)..] : value);
+    }
+
+    /// <summary>
+    /// The Content Credentials and AI-label signals in a report: a C2PA manifest (or credential
+    /// metadata) and a recognised IPTC Digital Source Type. Empty when the file carries neither.
+    /// </summary>
+    public static IReadOnlyList<string> DetectionReasons(InspectionReport report)
+    {
+        var reasons = new List<string>();
+        if (report.Credentials.Status is CredentialStatus.Valid or CredentialStatus.Invalid or CredentialStatus.PresentUnvalidated
+            || report.Metadata.Any(e => e.Category == MetadataCategory.Credentials))
+            reasons.Add("Content Credentials");
+        if (report.Metadata.Any(IsRecognizedDigitalSourceType)) reasons.Add("AI label");
+        return reasons;
     }
 }

@@ -72,7 +72,9 @@ function locate(xml, property) {
   for (const [uri, prefix] of Object.entries(declared)) {
     if (uri !== NS[property.ns]) continue;
     const qualified = quote((prefix ? prefix + ':' : '') + property.name);
-    const m = new RegExp(`<${qualified}(\\s[^>]*?)?(?:/>|>([\\s\\S]*?)</${qualified}\\s*>)`).exec(xml);
+    // Comments are blanked (same length) so a commented-out property is never taken for the value.
+    const m = new RegExp(`<${qualified}(\\s[^>]*?)?(?:/>|>([\\s\\S]*?)</${qualified}\\s*>)`)
+      .exec(xml.replace(/<!--[\s\S]*?-->/g, comment => ' '.repeat(comment.length)));
     if (m) return { text: unescape(m[2] ?? ''), match: m[0], attributes: m[1] ?? '', index: m.index };
   }
   return null;
@@ -85,16 +87,22 @@ function write(xml, property, value) {
   const declared = prefixes(xml);
   let prefix = declared[NS[property.ns]];
   let attributes = found ? found.attributes : '';
+  // A namespace the part lacks is declared on its root element, where prefixes() reads it.
+  let declarations = '';
   if (!found) {
     if (prefix === undefined) {
-      prefix = property.ns === 'ep' ? '' : property.ns;
-      attributes += ` xmlns${prefix ? ':' + prefix : ''}="${NS[property.ns]}"`;
+      prefix = property.ns;
+      declarations += ` xmlns:${prefix}="${NS[property.ns]}"`;
     }
     if (property.ns === 'dcterms') {
       let xsi = declared[NS.xsi];
-      if (!xsi) { xsi = 'xsi'; attributes += ` xmlns:xsi="${NS.xsi}"`; }
+      if (!xsi) { xsi = 'xsi'; declarations += ` xmlns:xsi="${NS.xsi}"`; }
       attributes += ` ${xsi}:type="${prefix ? prefix + ':' : ''}W3CDTF"`;
     }
+  }
+  if (declarations) {
+    const root = /<(?![?!])[^>]*?(?=\/?>)/.exec(xml);
+    if (root) xml = xml.slice(0, root.index + root[0].length) + declarations + xml.slice(root.index + root[0].length);
   }
   const name = (prefix ? prefix + ':' : '') + property.name;
   const element = `<${name}${attributes}>${escape(value)}</${name}>`;
