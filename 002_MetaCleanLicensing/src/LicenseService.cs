@@ -69,15 +69,16 @@ public sealed class LicenseService
         var stored = _storage.Load();
         var current = Evaluate(stored);
         // Unforced, the service is asked only on a first launch (to start the trial) or for a
-        // lease that is invalid or ends within a day; a recorded refusal stands until forced.
-        if (!force && stored is not null && (stored.Denial is not null || current.Lease?.ExpiresAt - _clock.UtcNow > RenewBefore))
+        // lease that is invalid or ends within a day; a recorded refusal or an ended trial stands until forced.
+        if (!force && stored is not null && (stored.Denial is not null || current.Lease is null && string.IsNullOrEmpty(stored.Key) ||
+                                             current.Lease?.ExpiresAt - _clock.UtcNow > RenewBefore))
             return current;
         var key = stored?.Key ?? "";
         try
         {
             return Store(key, await RequestAsync(key, cancellationToken));
         }
-        catch (LicenseException ex) when (ex.Error == LicenseError.Transient && current.Lease is not null)
+        catch (LicenseException ex) when (ex.Error is LicenseError.Transient or LicenseError.InvalidResponse && current.Lease is not null)
         {
             return current;
         }

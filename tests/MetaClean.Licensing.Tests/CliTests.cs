@@ -30,23 +30,20 @@ public sealed class CliTests : IDisposable
         Assert.Equal("A valid license is required.", state.GetProperty("displayMessage").GetString());
     }
 
-    [Theory]
-    [InlineData("inspect")]
-    [InlineData("clean")]
-    public void InspectAndCleanStopAtTheLicenceCheck(string command)
+    [Fact]
+    public void InspectAndCleanStopAtTheLicenceCheck()
     {
         var source = Path.Combine(_home, "photo.jpg");
         var destination = Path.Combine(_home, "clean.jpg");
         File.WriteAllBytes(source, [0xFF, 0xD8, 0xFF, 0xD9]);
 
-        var (code, output, error) = command == "inspect"
-            ? Run("inspect", source)
-            : Run("clean", source, "--output", destination, "--all");
-
-        Assert.Equal(1, code);
-        Assert.Equal("", output);
-        // Unreachable, refusing or untrusted, the licence service never lets the command through.
-        Assert.Matches("^metaclean: .*license", error);
+        foreach (var (code, output, error) in new[] { Run("inspect", source), Run("clean", source, "--output", destination, "--all") })
+        {
+            Assert.Equal(1, code);
+            Assert.Equal("", output);
+            // Unreachable, refusing or untrusted, the licence service never lets the command through.
+            Assert.Matches("^metaclean: .*license", error);
+        }
         Assert.False(File.Exists(destination));
     }
 

@@ -89,6 +89,7 @@ public sealed class LicenseServiceTests
         };
         _storage.Stored = Stored(lease) with
         {
+            Key = "",
             LastObservedAt = fault == "clock set back" ? _clock.UtcNow.AddDays(1) : null
         };
         if (fault == "tampered")
@@ -102,19 +103,28 @@ public sealed class LicenseServiceTests
 
         Assert.False(state.IsActive);
         Assert.Equal(Invalid, state.DisplayMessage);
+        // An ended trial is not asked for again unless forced, so it stays reported as ended.
+        Assert.Equal(state, await _service.RefreshIfNeededAsync(false, default));
+        Assert.Equal(LicenseError.InvalidLease,
+            (await Assert.ThrowsAsync<LicenseException>(() => _service.RequireActiveAsync(default))).Error);
+        Assert.Empty(_transport.Requests);
+        await _service.RefreshIfNeededAsync(true, default);
+        Assert.Equal("https://licensing.test/v1/trial", Assert.Single(_transport.Requests).Endpoint.AbsoluteUri);
     }
 
     [Fact]
-    public async Task ATransientFailureKeepsALeaseThatIsStillValid()
+    public async Task ATransientFailureOrAnUnreadableAnswerKeepsALeaseThatIsStillValid()
     {
         // Twelve hours left is due for renewal, so RequireActiveAsync asks the service.
         _storage.Stored = Stored(Lease("license", _storage.Id, TimeSpan.FromDays(7), issued: -TimeSpan.FromHours(156)));
         _transport.Answer = () => throw new HttpRequestException("connection refused");
 
         await _service.RequireActiveAsync(default);
+        _transport.Answer = () => Answer(404, "<html>");
+        await _service.RequireActiveAsync(default);
         _transport.Answer = () => Answer(503, "");
         Assert.True((await _service.RefreshIfNeededAsync(true, default)).IsActive);
-        Assert.Equal(2, _transport.Requests.Count);
+        Assert.Equal(3, _transport.Requests.Count);
 
         _storage.Stored = null;
         Assert.Equal("The license service is temporarily unavailable.",
