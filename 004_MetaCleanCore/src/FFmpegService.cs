@@ -18,9 +18,11 @@ public sealed class FfmpegService
             ? Array.Empty<string>()
             : ["-color_primaries:v", "unspecified", "-color_trc:v", "unspecified", "-colorspace:v", "unspecified"];
         // Setting encoder= empty blanks the tag at stream and container level; -c copy avoids
-        // re-encoding and +bitexact keeps ffmpeg from writing its own version tag.
+        // re-encoding and +bitexact keeps ffmpeg from writing its own version tag. Container-level
+        // metadata is not copied (ffmpeg may write it back as entries ExifTool cannot delete); the
+        // clean copies the unselected tags back from the source. Stream metadata stays.
         var r = await runner.RunAsync(exe, [
-            "-v", "error", "-protocol_whitelist", "file,pipe", "-i", input, "-map", "0", "-c", "copy",
+            "-v", "error", "-protocol_whitelist", "file,pipe", "-i", input, "-map", "0", "-map_metadata:g", "-1", "-c", "copy",
             "-metadata:s:v", "encoder=", "-metadata", "encoder=", .. flags, "-fflags", "+bitexact", "-y", output],
             ToolTimeouts.Remux(input), ct);
         if (r.ExitCode != 0)

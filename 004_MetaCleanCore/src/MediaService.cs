@@ -146,10 +146,11 @@ public sealed class MediaService : IMediaService
                     .Where(t => !originalIdentities.Contains(t.Identity)).Select(t => $"-{t.Identity.Group}:{t.Identity.Tag}=").ToArray();
                 await exif.ApplyAsync(restoreCodecHandlers, work, ct);
                 var selected = plan.Targets.Select(t => t.Identity).ToHashSet();
-                // Tags the remux dropped are copied back from the untouched source, except
-                // selected targets and the technical, colour, orientation and maker-note categories,
-                // which are handled by their own steps and checks. Ordinal sorting keeps the
-                // argument list deterministic.
+                // Tags the remux dropped are copied back from the untouched source, except selected
+                // targets, technical facts (file facts, derived values and container structure that
+                // any write changes, so they are neither copied back nor compared) and the colour,
+                // orientation and maker-note categories, which have their own steps and checks.
+                // Ordinal sorting keeps the argument list deterministic.
                 var restore = before.Metadata
                     .Where(e => !selected.Contains(new(e.Group, e.Tag))
                         && e.Category is not (MetadataCategory.Technical or MetadataCategory.ColorProfile or MetadataCategory.Orientation
@@ -382,6 +383,8 @@ public sealed class MediaService : IMediaService
             .Select(id => id.Group).ToHashSet(StringComparer.OrdinalIgnoreCase);
         // Thumbnail length and offset, strip and tile offsets, and the XMP toolkit tag when XMP is
         // targeted are ignored, because rewriting the file may legitimately move or restamp them.
+        // Technical facts (file facts, derived values, container structure) change with any write
+        // and are not compared; colour and orientation tags have checks of their own.
         bool unselected(MetadataEntry e) => !ids.Contains(e.Identity) && !(thumbnailGroups.Contains(e.Group) && e.Tag is "ThumbnailLength" or "ThumbnailOffset")
             && e.Category is not (MetadataCategory.Technical or MetadataCategory.ColorProfile or MetadataCategory.Orientation or MetadataCategory.MakerNote)
             && !e.Tag.Equals("StripOffsets", StringComparison.OrdinalIgnoreCase) && !e.Tag.Equals("TileOffsets", StringComparison.OrdinalIgnoreCase)

@@ -1,3 +1,5 @@
+using System.Text.Json.Serialization;
+
 namespace MetaClean.Core;
 
 /// <summary>What c2patool reported about a file's Content Credentials.</summary>
@@ -37,9 +39,9 @@ public class VerificationFailedException(VerificationReport report, InspectionRe
 }
 
 public sealed record VerificationReport(
-    [property: System.Text.Json.Serialization.JsonPropertyName("status")] VerificationStatus Status,
-    [property: System.Text.Json.Serialization.JsonPropertyName("checks")] IReadOnlyList<VerificationCheck> Checks,
-    [property: System.Text.Json.Serialization.JsonPropertyName("message")] string Message);
+    [property: JsonPropertyName("status")] VerificationStatus Status,
+    [property: JsonPropertyName("checks")] IReadOnlyList<VerificationCheck> Checks,
+    [property: JsonPropertyName("message")] string Message);
 
 /// <summary>A verified copy staged in its workspace; ExportAsync writes it out, DiscardAsync deletes it.</summary>
 public sealed record VerifiedCleanResult(

@@ -72,7 +72,10 @@ public sealed class ProcessRunner(int maxOutputBytes = 256 * 1024 * 1024) : IPro
                 return buffer.ToArray();
             });
             var error = process.StandardError.ReadToEndAsync();
-            await Task.WhenAll(feed, output, error);
+            // A grandchild left running after the kill can hold the pipes open, so the stop token
+            // also ends the wait for them.
+            try { await Task.WhenAll(feed, output, error).WaitAsync(stop.Token); }
+            catch (OperationCanceledException) when (stop.IsCancellationRequested) { }
             await process.WaitForExitAsync();
             ct.ThrowIfCancellationRequested();
             if (timer.IsCancellationRequested)

@@ -31,9 +31,9 @@ public sealed class Media : IDisposable
         else
             Run("ffmpeg", "-v", "error", "-f", "lavfi", "-i", "testsrc=size=64x48", "-frames:v", "1", path);
         var tags = ext is ".mp4" or ".mov"
-            ? new[] { "-Keys:GPSCoordinates=48.85 2.35", "-Keys:Artist=Jane Doe", "-Keys:Make=Canon", "-Keys:Model=EOS", "-Keys:CreationDate=2024:01:02 03:04:05", "-Keys:Description=Holiday" }
+            ? new[] { "-Keys:GPSCoordinates=48.85 2.35", "-Keys:Artist=Jane Doe", "-Keys:Make=Canon", "-Keys:Model=EOS", "-Keys:CreationDate=2024:01:02 03:04:05", "-Keys:Description=Holiday", "-UserData:Comment=hello" }
             : ["-GPSLatitude=48.85", "-GPSLatitudeRef=N", "-GPSLongitude=2.35", "-GPSLongitudeRef=E", "-Artist=Jane Doe", "-Make=Canon",
-                "-Model=EOS 5D", "-DateTimeOriginal=2024:01:02 03:04:05", "-Software=Editor 1.0", "-XMP-dc:Description=Holiday"];
+                "-Model=EOS 5D", "-DateTimeOriginal=2024:01:02 03:04:05", "-Software=Editor 1.0", "-XMP-dc:Description=Holiday", "-Orientation#=6"];
         Run("exiftool", ["-q", "-overwrite_original", .. tags, path]);
         return path;
     }

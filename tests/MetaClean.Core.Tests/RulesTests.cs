@@ -28,6 +28,11 @@ public class ProcessRunnerTests
             ["-c", "sleep 30 & sleep 30; wait"], TimeSpan.FromMilliseconds(300), CancellationToken.None));
         Assert.Contains("did not finish", error.Message);
         Assert.True(clock.Elapsed < TimeSpan.FromSeconds(10));
+        // An orphaned grandchild outside the tree still holds stdout open: the timeout ends the wait anyway.
+        clock.Restart();
+        await Assert.ThrowsAsync<MetadataException>(() => new ProcessRunner().RunAsync("/bin/sh",
+            ["-c", "(sleep 6 &); exit 0"], TimeSpan.FromSeconds(1), CancellationToken.None));
+        Assert.True(clock.Elapsed < TimeSpan.FromSeconds(4));
     }
 
     [Fact]
