@@ -686,17 +686,7 @@ public partial class MainWindow : Window
         _watchPromptProgressMessage = null;
         if (_watchPrompt is null)
         {
-            _watchPrompt = new Window
-            {
-                Title = "MetaShredder · New files found",
-                Width = WatchPromptSize.Width,
-                Height = WatchPromptSize.Height,
-                MinWidth = 520,
-                MinHeight = 420,
-                Background = Theme.Canvas,
-                FontFamily = Theme.TextFont
-            };
-            FitDialogToScreen(_watchPrompt);
+            _watchPrompt = CreateDocumentPromptWindow("MetaShredder · New files found");
             // Closing waits for a running decision, unless the app is closing or an action closes it.
             _watchPrompt.Closing += (_, e) =>
                 e.Cancel = _watchPromptWorking && !_closing && !_explicitQuit && !_watchPromptClosingForAction;

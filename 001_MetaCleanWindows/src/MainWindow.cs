@@ -126,14 +126,7 @@ public partial class MainWindow : Window
             // one batch; an already visible prompt is updated in place.
             if (_documentPrompt is null)
             {
-                _documentPrompt = CreateDocumentPromptWindow("MetaShredder · Documents found");
-                // Closing is blocked while the prompt is working, unless the app is closing, the
-                // user explicitly quits, or the prompt closes itself to run an action.
-                _documentPrompt.Closing += (_, e) =>
-                    e.Cancel = _documentPromptWorking && !_closing && !_explicitQuit && !_documentPromptClosingForAction;
-                _documentPrompt.Closed += (_, _) => DocumentPromptClosed();
-                RenderDocumentPrompt();
-                BringToFront(_documentPrompt);
+                ShowDocumentPrompt();
             }
             else if (!_documentPromptWorking && !_documentPromptCompleted)
             {
