@@ -388,24 +388,10 @@ public sealed class BatchSession
                     if (result.Verification.Status != VerificationStatus.Passed)
                         throw new MetadataException("Verification did not pass");
                     file.Verification = result.Verification;
-                    // Only one spot exists that may be taken: the next free clean_ name.
-                    // Race losses try 2, 3 and so on - existing files are never overwritten.
-                    for (var suffix = 1; suffix < 100000; suffix++)
-                    {
-                        cts.Token.ThrowIfCancellationRequested();
-                        // Checked again before every export attempt, because the source may have
-                        // been swapped for a link or moved while it was being cleaned.
-                        EnsureSafe(file.SourcePath);
-                        var destination = outputLocation?.NextCopy(file.SourcePath, false, suffix)
-                            ?? OutputName(file.SourcePath, suffix);
-                        if (File.Exists(destination) || Directory.Exists(destination)) continue;
-                        // An export error is swallowed only when the destination now exists,
-                        // meaning another writer took that name first. Any other error fails the
-                        // file.
-                        try { file.OutputPath = await _media.ExportAsync(result, destination, cts.Token); break; }
-                        catch (IOException) when (File.Exists(destination) || Directory.Exists(destination)) { }
-                        catch (MetadataException) when (File.Exists(destination) || Directory.Exists(destination)) { }
-                    }
+                    // Checked again before every export attempt, because the source may have
+                    // been swapped for a link or moved while it was being cleaned.
+                    file.OutputPath = await ExportToNextFreeNameAsync(_media, result, file.SourcePath, outputLocation,
+                        () => EnsureSafe(file.SourcePath), cts.Token);
                     if (file.OutputPath is null) throw new IOException("No available clean_ output name was found");
                     file.State = BatchFileState.Cleaned;
                 }
@@ -522,6 +508,34 @@ public sealed class BatchSession
         // An early check only. The non-overwriting move below is what actually refuses an existing
         // report.
         if (File.Exists(destination)) throw new IOException("Report already exists");
+        // Read once, so the summary counts and the file list come from the same snapshot.
+        var files = Files;
+        await WriteReportAsync(destination, new
+        {
+            inputRoot = InputRoot,
+            selectedFiles = SelectedFiles,
+            scannedAt = ScannedAt,
+            phase = Phase,
+            preset = Preset,
+            cleaningOptions = Options,
+            includedPreviousOutputs = IncludedPreviousOutputsAtScan,
+            error = Error,
+            summary = new
+            {
+                discovered = files.Count,
+                candidate = files.Count(f => f.State is BatchFileState.Candidate or BatchFileState.Cleaned or BatchFileState.Failed),
+                cleaned = files.Count(f => f.State == BatchFileState.Cleaned),
+                failed = files.Count(f => f.State is BatchFileState.Failed or BatchFileState.InspectionFailed),
+                skipped = files.Count(f => f.State == BatchFileState.Skipped)
+            },
+            files
+        });
+    }
+
+    // Shared with the single-file session: the report is written under a temporary name and moved
+    // in without overwriting.
+    internal static async Task WriteReportAsync(string destination, object report)
+    {
         // The random part keeps concurrent exports apart, and CreateNew refuses an existing file.
         var temporary = destination + "." + Guid.NewGuid().ToString("N") + ".partial";
         try
@@ -535,28 +549,7 @@ public sealed class BatchSession
                     PropertyNamingPolicy = JsonNamingPolicy.CamelCase
                 };
                 options.Converters.Add(new JsonStringEnumConverter(JsonNamingPolicy.CamelCase));
-                // Read once, so the summary counts and the file list come from the same snapshot.
-                var files = Files;
-                await JsonSerializer.SerializeAsync(stream, new
-                {
-                    inputRoot = InputRoot,
-                    selectedFiles = SelectedFiles,
-                    scannedAt = ScannedAt,
-                    phase = Phase,
-                    preset = Preset,
-                    cleaningOptions = Options,
-                    includedPreviousOutputs = IncludedPreviousOutputsAtScan,
-                    error = Error,
-                    summary = new
-                    {
-                        discovered = files.Count,
-                        candidate = files.Count(f => f.State is BatchFileState.Candidate or BatchFileState.Cleaned or BatchFileState.Failed),
-                        cleaned = files.Count(f => f.State == BatchFileState.Cleaned),
-                        failed = files.Count(f => f.State is BatchFileState.Failed or BatchFileState.InspectionFailed),
-                        skipped = files.Count(f => f.State == BatchFileState.Skipped)
-                    },
-                    files
-                }, options);
+                await JsonSerializer.SerializeAsync(stream, report, report.GetType(), options);
                 // Flushed before the move, so the report only appears at its path once it is
                 // complete.
                 await stream.FlushAsync();
@@ -564,5 +557,28 @@ public sealed class BatchSession
             File.Move(temporary, destination, false);
         }
         finally { if (File.Exists(temporary)) File.Delete(temporary); }
+    }
+
+    // Shared with the single-file session. Only one spot exists that may be taken: the next free
+    // clean_ name. Race losses try 2, 3 and so on - existing files are never overwritten. Null when
+    // no name is free.
+    internal static async Task<string?> ExportToNextFreeNameAsync(IMediaService media, VerifiedCleanResult result, string source,
+        CopyDestination? outputLocation, Action? beforeEachAttempt, CancellationToken ct)
+    {
+        for (var suffix = 1; suffix < 100000; suffix++)
+        {
+            ct.ThrowIfCancellationRequested();
+            beforeEachAttempt?.Invoke();
+            var destination = outputLocation?.NextCopy(source, false, suffix)
+                ?? OutputName(source, suffix);
+            if (File.Exists(destination) || Directory.Exists(destination)) continue;
+            // An export error is swallowed only when the destination now exists,
+            // meaning another writer took that name first. Any other error fails the
+            // file.
+            try { return await media.ExportAsync(result, destination, ct); }
+            catch (IOException) when (File.Exists(destination) || Directory.Exists(destination)) { }
+            catch (MetadataException) when (File.Exists(destination) || Directory.Exists(destination)) { }
+        }
+        return null;
     }
 }

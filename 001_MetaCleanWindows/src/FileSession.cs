@@ -1,6 +1,4 @@
 using System.IO;
-using System.Text.Json;
-using System.Text.Json.Serialization;
 using MetaClean.Core;
 
 namespace MetaClean.Windows;
@@ -105,15 +103,7 @@ public sealed class FileSession
             Phase = SessionPhase.Saving; Signal();
             var location = _destination?.Invoke();
             // The next free name; a name taken meanwhile by another writer moves on to the next.
-            for (var suffix = 1; suffix < 100_000 && SavedPath is null; suffix++)
-            {
-                cts.Token.ThrowIfCancellationRequested();
-                var destination = location?.NextCopy(source, false, suffix) ?? BatchSession.OutputName(source, suffix);
-                if (File.Exists(destination) || Directory.Exists(destination)) continue;
-                try { SavedPath = await _media.ExportAsync(result, destination, cts.Token); }
-                catch (IOException) when (File.Exists(destination) || Directory.Exists(destination)) { }
-                catch (MetadataException) when (File.Exists(destination) || Directory.Exists(destination)) { }
-            }
+            SavedPath = await BatchSession.ExportToNextFreeNameAsync(_media, result, source, location, null, cts.Token);
             if (SavedPath is null) throw new IOException("No available clean_ output name was found");
             if (generation == _generation) Phase = SessionPhase.Result;
         }
@@ -164,32 +154,20 @@ public sealed class FileSession
     }
 
     // The technical report of the last clean: what was found, the level, the verification and the
-    // saved copy. Written under a temporary name and moved in without overwriting, like the batch's.
+    // saved copy, written like the batch's report.
     public async Task ExportReportAsync(string destination)
     {
         if (Result is null) throw new InvalidOperationException("Clean the file before exporting its report.");
         if (File.Exists(destination)) throw new IOException("Report already exists");
-        var temporary = destination + "." + Guid.NewGuid().ToString("N") + ".partial";
-        try
+        await BatchSession.WriteReportAsync(destination, new
         {
-            await using (var stream = new FileStream(temporary, FileMode.CreateNew, FileAccess.Write, FileShare.None))
-            {
-                var options = new JsonSerializerOptions { WriteIndented = true, PropertyNamingPolicy = JsonNamingPolicy.CamelCase };
-                options.Converters.Add(new JsonStringEnumConverter(JsonNamingPolicy.CamelCase));
-                await JsonSerializer.SerializeAsync(stream, new
-                {
-                    sourcePath = SourcePath,
-                    savedPath = SavedPath,
-                    cleaningOptions = _cleanedWith,
-                    error = Error,
-                    inspection = Result.SourceInspection,
-                    cleanedInspection = Result.CleanedInspection,
-                    verification = Verification
-                }, options);
-                await stream.FlushAsync();
-            }
-            File.Move(temporary, destination, false);
-        }
-        finally { if (File.Exists(temporary)) File.Delete(temporary); }
+            sourcePath = SourcePath,
+            savedPath = SavedPath,
+            cleaningOptions = _cleanedWith,
+            error = Error,
+            inspection = Result.SourceInspection,
+            cleanedInspection = Result.CleanedInspection,
+            verification = Verification
+        });
     }
 }
