@@ -13,7 +13,7 @@ public static class AppInstall
     const int AppModelErrorNoPackage = 15700;
 
     // The shell extension's package identity.
-    const string MenuPackageName = "RENLAFEN.MetaClean.RightClickMenu";
+    internal const string MenuPackageName = "RENLAFEN.MetaClean.RightClickMenu";
 
     /// <summary>
     /// With a null buffer and zero length, the call reports the required length through the ref

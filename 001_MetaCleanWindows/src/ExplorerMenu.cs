@@ -21,8 +21,7 @@ public static class ExplorerMenu
     const string SettingsKey = @"Software\MetaClean";
     const string SettingName = "ExplorerMenu";
 
-    // The sparse package that puts the entry on Windows 11's first menu.
-    const string MenuPackagePrefix = "RENLAFEN.MetaClean.RightClickMenu_";
+    // Where the sparse package that puts the entry on Windows 11's first menu is registered.
     const string PackageRepository = @"Software\Classes\Local Settings\Software\Microsoft\Windows\CurrentVersion\AppModel\Repository\Packages";
 
     [DllImport("shell32.dll")]
@@ -80,7 +79,7 @@ public static class ExplorerMenu
         {
             if (!OperatingSystem.IsWindows()) return false;
             using var packages = Registry.CurrentUser.OpenSubKey(PackageRepository);
-            return packages?.GetSubKeyNames().Any(name => name.StartsWith(MenuPackagePrefix, StringComparison.OrdinalIgnoreCase)) == true;
+            return packages?.GetSubKeyNames().Any(name => name.StartsWith(AppInstall.MenuPackageName + "_", StringComparison.OrdinalIgnoreCase)) == true;
         }
     }
 
