@@ -523,7 +523,7 @@ public sealed class BatchSession
             summary = new
             {
                 discovered = files.Count,
-                candidate = files.Count(f => f.State is BatchFileState.Candidate or BatchFileState.Cleaned or BatchFileState.Failed),
+                candidate = files.Count(f => f.State is BatchFileState.Candidate or BatchFileState.Cleaned or BatchFileState.Failed or BatchFileState.Canceled),
                 cleaned = files.Count(f => f.State == BatchFileState.Cleaned),
                 failed = files.Count(f => f.State is BatchFileState.Failed or BatchFileState.InspectionFailed),
                 skipped = files.Count(f => f.State == BatchFileState.Skipped)

@@ -57,11 +57,13 @@ public partial class MainWindow : Window
     {
         if (_watchTray is null) return;
         // The icon is hidden before Dispose so it does not linger in the notification area. The
-        // menu is read first because it is disposed separately after the icon.
+        // menu and the icon image are read first because they are disposed separately after it.
         _watchTray.Visible = false;
         var menu = _watchTray.ContextMenuStrip;
+        var image = _watchTray.Icon;
         _watchTray.Dispose();
         menu?.Dispose();
+        image?.Dispose();
         _watchTray = null;
         _pauseItem = null;
     }

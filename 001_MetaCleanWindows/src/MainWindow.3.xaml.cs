@@ -77,7 +77,7 @@ public partial class MainWindow : Window
                 Grid.SetColumn(copyText, 2); toggleContent.Children.Add(copyText);
                 var toggle = new Button { Content = toggleContent, Template = CompletedDocumentToggleTemplate, Background = System.Windows.Media.Brushes.Transparent, HorizontalContentAlignment = HorizontalAlignment.Stretch, Padding = new Thickness(0), Margin = new Thickness(0, 0, 14, 0) };
                 toggle.SetResourceReference(FrameworkElement.FocusVisualStyleProperty, "NavigationKeyboardFocusVisualStyle");
-                AutomationProperties.SetName(toggle, $"{Path.GetFileName(copy.SourcePath)}, expand saved details");
+                AutomationProperties.SetName(toggle, $"{Path.GetFileName(copy.SourcePath)}{(expandedPath == copy.SourcePath ? ", collapse saved details" : ", expand saved details")}");
                 grid.Children.Add(toggle);
                 // Dismissing removes the entry and rebuilds the whole view, which also handles the
                 // switch to closing when the list becomes empty.

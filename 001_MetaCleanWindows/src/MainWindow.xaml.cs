@@ -150,16 +150,16 @@ public partial class MainWindow : Window
 
         void Run()
         {
-            // FillBehavior.Stop hands the value back to the local value when the animation ends;
-            // the lift stays at 10 and the opacity at 0 until that moment, because BeginTime only
-            // delays the start.
+            // FillBehavior.HoldEnd keeps the end values once the animation ends, so the element
+            // stays shown; the lift stays at 10 and the opacity at 0 until it starts, because
+            // BeginTime only delays the start.
             lift.BeginAnimation(TranslateTransform.YProperty, new DoubleAnimation(10, 0, TimeSpan.FromMilliseconds(340))
             {
-                BeginTime = begin, EasingFunction = ease, FillBehavior = FillBehavior.Stop,
+                BeginTime = begin, EasingFunction = ease, FillBehavior = FillBehavior.HoldEnd,
             });
             element.BeginAnimation(UIElement.OpacityProperty, new DoubleAnimation(0, 1, TimeSpan.FromMilliseconds(280))
             {
-                BeginTime = begin, FillBehavior = FillBehavior.Stop,
+                BeginTime = begin, FillBehavior = FillBehavior.HoldEnd,
             });
         }
 

@@ -53,10 +53,11 @@ public sealed class SingleInstance : IDisposable
         {
             while (!_stop.IsCancellationRequested)
             {
-                // A fresh single-instance server is made for each connection. Its handler disposes
-                // it, so the loop can accept the next sender straight away.
+                // A fresh server instance is made for each connection while earlier handlers may
+                // still hold theirs, so the loop can accept the next sender straight away. Each
+                // handler disposes its own.
                 var server = new NamedPipeServerStream(
-                    _pipeName, PipeDirection.InOut, maxNumberOfServerInstances: 1,
+                    _pipeName, PipeDirection.InOut, maxNumberOfServerInstances: NamedPipeServerStream.MaxAllowedServerInstances,
                     PipeTransmissionMode.Byte, PipeOptions.Asynchronous | PipeOptions.CurrentUserOnly);
                 // Cancelling in Dispose ends the loop here. The unconnected server is disposed
                 // because no handler will take it.

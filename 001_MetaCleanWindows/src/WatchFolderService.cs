@@ -391,7 +391,9 @@ public sealed partial class WatchFolderService : IAsyncDisposable
         if (_started) return;
         try
         {
-            string statePath = _statePath + ".tmp";
+            // The temporary file is read only when no state file exists: beside one, it is a save
+            // stopped before its move, possibly half-written.
+            string statePath = File.Exists(_statePath) ? _statePath : _statePath + ".tmp";
             if (File.Exists(statePath))
             {
                 string json = await File.ReadAllTextAsync(statePath, ct);
@@ -463,7 +465,8 @@ public sealed partial class WatchFolderService : IAsyncDisposable
         }
         lock (_gate) roots = _state.Roots.ToArray();
         foreach (var item in roots) Attach(item);
-        await _reconcileGate.WaitAsync(ct);
+        try { await _reconcileGate.WaitAsync(ct); }
+        catch (OperationCanceledException) { lock (_gate) { _baselineRoots.Remove(root); _baselineDirectoryEvents.RemoveWhere(path => IsWithin(root, path)); } throw; }
         try { await Task.Run(() => Enumerate(root, root, true, ct, 0), ct); }
         finally { lock (_gate) { _baselineRoots.Remove(root); _baselineDirectoryEvents.RemoveWhere(path => IsWithin(root, path)); } _reconcileGate.Release(); }
         await SaveAsync(ct);

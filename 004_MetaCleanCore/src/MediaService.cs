@@ -417,9 +417,9 @@ public sealed class MediaService : IMediaService
 
     private static string DescribeMetadataDelta(IEnumerable<MetadataEntry> before, IEnumerable<MetadataEntry> after)
     {
-        // ToDictionary throws if an identity appears twice on one side.
-        var left = before.ToDictionary(e => e.Identity, e => Canonical(e.Value));
-        var right = after.ToDictionary(e => e.Identity, e => Canonical(e.Value));
+        // An identity that appears more than once on a side is compared by all its values in order.
+        var left = before.GroupBy(e => e.Identity).ToDictionary(g => g.Key, g => string.Join("\n", g.Select(e => Canonical(e.Value))));
+        var right = after.GroupBy(e => e.Identity).ToDictionary(g => g.Key, g => string.Join("\n", g.Select(e => Canonical(e.Value))));
         // At most eight changed identities are listed, to keep the message short.
         var changed = left.Keys.Union(right.Keys)
             .Where(k => !left.TryGetValue(k, out var a) || !right.TryGetValue(k, out var b) || a != b)

@@ -159,12 +159,21 @@ public sealed class MediaJobsTests : IDisposable
         Assert.DoesNotContain((await Media.InspectAsync(copy!, default)).Metadata, e => e.Category == MetadataCategory.Privacy);
         Assert.Equal([during], watch.Pending.Select(f => f.Path));
         await watch.DisposeAsync();
+        // A save stopped halfway leaves its temporary file beside the intact state.
+        File.WriteAllText(state + ".tmp", "{\"Roots\":[");
 
         await using var restarted = Create();
         await restarted.StartAsync();
         Assert.Equal([root], restarted.Roots.Select(r => r.Path));
         Assert.Equal([during], restarted.Pending.Select(f => f.Path));
         Assert.False(restarted.Paused);
+
+        // A folder whose adding is cancelled before its first scan still has new files found.
+        var second = Directory.CreateDirectory(Path.Combine(_dir, "second")).FullName;
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => restarted.AddRootAsync(second, new CancellationToken(true)));
+        var late = Photo(Path.Combine(_dir, "late.jpg"));
+        File.Move(late, late = Path.Combine(second, "late.jpg"));
+        await Until(() => restarted.Pending.Any(f => f.Path == late));
     }
 
     [Fact]

@@ -53,6 +53,24 @@ public sealed class RulesTests : IDisposable
     }
 
     [Fact]
+    public void ALaterCopyHandsItsFilesOverWhileAnEarlierSenderStillHoldsItsConnection()
+    {
+        var name = "MetaCleanTest" + Guid.NewGuid().ToString("N");
+        var file = Path.Combine(_dir, "a.jpg");
+        using var first = new SingleInstance(name);
+        var received = new List<string>();
+        first.Listen(paths => { lock (received) received.AddRange(paths); });
+        // A sender that connects and says nothing keeps its handler for up to ten seconds.
+        using var silent = new System.IO.Pipes.NamedPipeClientStream(".", $"{name}.Open.{System.Diagnostics.Process.GetCurrentProcess().SessionId}",
+            System.IO.Pipes.PipeDirection.InOut, System.IO.Pipes.PipeOptions.CurrentUserOnly);
+        silent.Connect(5000);
+        using var later = new SingleInstance(name);
+        Assert.False(later.IsFirst);
+        Assert.True(later.Send([file], TimeSpan.FromSeconds(5)));
+        lock (received) Assert.Equal([file], received);
+    }
+
+    [Fact]
     public async Task CloseWaitsForCleanupOnlyUntilTheTimeout()
     {
         Func<Task>? scheduled = null;
