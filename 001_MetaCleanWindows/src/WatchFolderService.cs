@@ -391,12 +391,10 @@ public sealed partial class WatchFolderService : IAsyncDisposable
         if (_started) return;
         try
         {
-            // The temporary file is read only when no state file exists: beside one, it is a save
-            // stopped before its move, possibly half-written.
-            string statePath = File.Exists(_statePath) ? _statePath : _statePath + ".tmp";
-            if (File.Exists(statePath))
+            string statePath = _statePath + ".tmp";
+            if (File.Exists(_statePath))
             {
-                string json = await File.ReadAllTextAsync(statePath, ct);
+                string json = await File.ReadAllTextAsync(_statePath, ct);
                 var state = JsonSerializer.Deserialize<SavedState>(json) ?? new();
                 state.Roots = state.Roots.Select(CanonicalRoot).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
                 state.Pending = state.Pending.Where(x => state.Roots.FirstOrDefault(root => IsWithin(root, x.Key)) is { } root && IsSafe(root, x.Key))
@@ -404,9 +402,11 @@ public sealed partial class WatchFolderService : IAsyncDisposable
                 state.CustomDetectionGroups ??= new() { WatchDetectionGroup.Privacy };
                 _state = state;
             }
-            else if (File.Exists(_statePath))
+            // The temporary file is read only when no state file exists: beside one, it is a save
+            // stopped before its move, possibly half-written.
+            else if (File.Exists(statePath))
             {
-                string json = await File.ReadAllTextAsync(_statePath, ct);
+                string json = await File.ReadAllTextAsync(statePath, ct);
                 var state = JsonSerializer.Deserialize<SavedState>(json) ?? new();
                 state.Roots = state.Roots.Select(CanonicalRoot).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
                 state.Pending = state.Pending.Where(x => state.Roots.FirstOrDefault(root => IsWithin(root, x.Key)) is { } root && IsSafe(root, x.Key))
@@ -465,10 +465,13 @@ public sealed partial class WatchFolderService : IAsyncDisposable
         }
         lock (_gate) roots = _state.Roots.ToArray();
         foreach (var item in roots) Attach(item);
+        // The root leaves the baseline set when its scan ends, or when the wait for the gate is
+        // cancelled and the scan never runs.
+        void EndBaseline() { lock (_gate) { _baselineRoots.Remove(root); _baselineDirectoryEvents.RemoveWhere(path => IsWithin(root, path)); } }
         try { await _reconcileGate.WaitAsync(ct); }
-        catch (OperationCanceledException) { lock (_gate) { _baselineRoots.Remove(root); _baselineDirectoryEvents.RemoveWhere(path => IsWithin(root, path)); } throw; }
+        catch (OperationCanceledException) { EndBaseline(); throw; }
         try { await Task.Run(() => Enumerate(root, root, true, ct, 0), ct); }
-        finally { lock (_gate) { _baselineRoots.Remove(root); _baselineDirectoryEvents.RemoveWhere(path => IsWithin(root, path)); } _reconcileGate.Release(); }
+        finally { EndBaseline(); _reconcileGate.Release(); }
         await SaveAsync(ct);
         Signal();
     }
